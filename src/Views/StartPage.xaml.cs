@@ -1,4 +1,4 @@
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 using Talrovel.Common.Services;
 using Talrovel.Common.ViewModels;
 using Talrovel.Common.Views;

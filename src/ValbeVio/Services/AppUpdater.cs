@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 #pragma warning disable CA1416
-namespace ValbeVio.Services;
+namespace Talrovel.Services;
 
 internal class AppUpdater
 {

@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Windows;
 
-namespace ValbeVio.Services;
+namespace Talrovel.Services;
 
 public static class DllExtractor
 {

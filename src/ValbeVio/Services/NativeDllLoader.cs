@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 
 #pragma warning disable CA1416
-namespace ValbeVio.Services;
+namespace Talrovel.Services;
 
 public static class NativeDllLoader
 {

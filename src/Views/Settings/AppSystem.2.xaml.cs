@@ -10,7 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 
 namespace Talrovel.Views.Settings
 {

@@ -1,4 +1,4 @@
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -12,7 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Talrovel.Common.Helpers;
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 using Talrovel.Measure.Flatness.Graphics;
 using Talrovel.Measure.Flatness.Logics;
 using Talrovel.Measure.Flatness.Models;

@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using Talrovel.Common.Helpers;
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 
 namespace Talrovel.Views.Settings;
 

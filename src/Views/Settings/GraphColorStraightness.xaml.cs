@@ -2,7 +2,7 @@ using Talrovel.Common;
 using System.Windows;
 using System.Windows.Controls;
 using Talrovel.Common.Helpers;
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 using Talrovel.Common.ViewModels;
 using System.Windows.Media;
 using System.Windows.Shapes;

@@ -10,7 +10,7 @@ using System.IO.Ports;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Talrovel.Common.Models.ConfigInfo;
+using static Talrovel.Common.Models.ConfigInfo;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
 

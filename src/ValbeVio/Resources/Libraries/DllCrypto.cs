@@ -1,7 +1,7 @@
 using System.IO;
 using System.Security.Cryptography;
 
-namespace ValbeVio.Resources.Libraries;
+namespace Talrovel.Resources.Libraries;
 
 public class DllCrypto
 {

@@ -1,8 +1,8 @@
-using ValbeVio.Services;
+using Talrovel.Services;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace ValbeVio.Resources.Libraries;
+namespace Talrovel.Resources.Libraries;
 
 public class Rockey2
 {
