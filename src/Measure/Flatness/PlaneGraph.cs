@@ -20,7 +20,7 @@ namespace Talrovel.Measure.Flatness
         /** private properties **/
         private readonly Canvas _canvas;
 
-        private readonly FlInfo _flInfo;
+        private readonly UserInputModel _flInfo;
         /// <summary>
         /// Corners of the reference plane in canvas coordinates: 0 is the front-left corner, 1 is
         /// front-right, 2 is back-right and 3 is back-left. Canvas Y grows downward, so the back
@@ -61,6 +61,19 @@ namespace Talrovel.Measure.Flatness
 
         private int _scale;
         private int _autoScale;
+
+        public PlaneGraph(Canvas canvas, UserInputModel userInput)
+        {
+            _canvas = canvas;
+            _flInfo = userInput;
+            _refPlanePoints = [];
+            _refPlaneStrokeThickness = 1;
+            _refPlaneStrokeDashArray = [4, 2];
+            _measPlaneStrokeThickness = 2;
+            _sideAngle = 30;
+            _defaultMaxDisplacement = 50;
+            _moveAmountMax = _defaultMaxDisplacement;
+        }
 
         /** public properties **/
         public double[,]? OriginalValuesXY

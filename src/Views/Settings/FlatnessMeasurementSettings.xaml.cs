@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Talrovel.Common.Helpers;
 using static Talrovel.Common.Models.ConfigInfo;
+using Talrovel.Measure.Flatness;
 using Talrovel.Measure.Flatness.Graphics;
 using Talrovel.Measure.Flatness.Logics;
 using Talrovel.Measure.Flatness.Models;

@@ -75,7 +75,7 @@ public partial class GraphColorFlatness : Page
         _flGraph = Application.Current.Properties[CiFlatnessGraph.AppPropsKey] as CiFlatnessGraph
                    ?? throw new InvalidOperationException("構成ファイルの情報が見つかりませんでした。");
 
-        var flInfo = new FlInfo
+        var flInfo = new UserInputModel
         {
             MeasureMethod = MeasureMethod.Lattice,
             DirectionInfoX = new DirectionInfo { Split = 2, Pitch = 10 },
@@ -99,7 +99,7 @@ public partial class GraphColorFlatness : Page
         {
             OriginalValuesXY = _planeValues,
             OriginalValuesD = null,
-            MarkedValuesXY = FlatnessCalculation.MarkMinMax(_planeValuesStr, ref tmpMin, ref tmpMax),
+            MarkedValuesXY = Measure.Flatness.Logics.Calculation.MarkMinMax(_planeValuesStr, ref tmpMin, ref tmpMax),
             DifferenceLinePlus = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.DisplacementPlus),
             DifferenceLineMinus = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.DisplacementMinus),
             MeasuredLine = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.MeasuredLine),

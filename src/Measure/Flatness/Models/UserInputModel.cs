@@ -12,6 +12,7 @@ namespace Talrovel.Measure.Flatness.Models
     using System.Linq;
     using Talrovel.Common.Models;
     using Talrovel.Enums;
+    using ValueType = Talrovel.Enums.ValueType;
 
     public class UserInputModel
     {

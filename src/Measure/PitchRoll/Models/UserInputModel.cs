@@ -7,6 +7,7 @@ using System;
 using Talrovel.Enums;
 using Talrovel.Common.Models;
 using ValueType = Talrovel.Enums.ValueType;
+using InputMode = Talrovel.Enums.InputMode;
 
 namespace Talrovel.Measure.PitchRoll.Models
 {

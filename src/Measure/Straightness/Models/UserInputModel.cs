@@ -7,6 +7,7 @@ using Talrovel.Common.Models;
 using Talrovel.Enums;
 using System;
 using System.Windows.Media.Media3D;
+using InputMode = Talrovel.Enums.InputMode;
 
 namespace Talrovel.Measure.Straightness.Models
 {
