@@ -122,7 +122,7 @@ namespace Talrovel.Measure.Flatness.Views
             LoadDataControl.ExtFilter = "*.json;*.FID";
             App.RequestLicense();
             // Lite Editionの場合の処理
-            if (App.Edition == Product.Lite)
+            if (App.Edition == Edition.Lite)
             {
                 // Lite disables file loading and every template control and narrows the split
                 // hints; Condition_TextChanged applies the matching LimitedMin and LimitedMax from
@@ -192,7 +192,7 @@ namespace Talrovel.Measure.Flatness.Views
             // check repeats the disabled button because the path-taking constructor calls this
             // method directly.
             if (!_pageLoaded) return;
-            if (App.Edition == Product.Lite)
+            if (App.Edition == Edition.Lite)
             {
                 CustomMessageBox.ShowMessage((string)FindResource("LR_Err001"), (string)FindResource("LR_ErrCat000"), CustomMessageBoxIcon.Error, CustomMessageBoxButton.OK);
                 return;
@@ -658,7 +658,7 @@ namespace Talrovel.Measure.Flatness.Views
                 // ValidateEdition rejects odd X and Y splits for LatticeAndDiagonal. Examples: in
                 // Lite, SplitX 4 exceeds LimitedMax 3; elsewhere SplitX 51 exceeds Max 50; under
                 // LatticeAndDiagonal SplitY 5 is rejected and 6 accepted.
-                if (App.Edition == Product.Lite)
+                if (App.Edition == Edition.Lite)
                 {
                     if (val < LimitEdnOrMin(name, range.LimitedMin) || val > range.LimitedMax || ValidateEdition(name, val))
                     {
@@ -752,8 +752,8 @@ namespace Talrovel.Measure.Flatness.Views
             {
                 if (ReferenceEquals(sender, LatticeRadioButton) || ReferenceEquals(sender, ThreePointingRadioButton)) // 格子目状・三点指示
                 {
-                    SplitXText.Text = App.Edition == Product.Lite ? "(1～3)" : "(1～50)";
-                    SplitYText.Text = App.Edition == Product.Lite ? "(1～3)" : "(1～50)";
+                    SplitXText.Text = App.Edition == Edition.Lite ? "(1～3)" : "(1～50)";
+                    SplitYText.Text = App.Edition == Edition.Lite ? "(1～3)" : "(1～50)";
                     SplitDTextBox.IsEnabled = false;
                     _userInput.DirectionInfoD = new DirectionInfo();
                     SplitDTextBox.Text = string.Empty;
@@ -767,8 +767,8 @@ namespace Talrovel.Measure.Flatness.Views
                     // Diagonal methods need at least two divisions per side, matching
                     // LimitEdnOrMin. Values already in the boxes are checked against the new
                     // limits only when their text next changes.
-                    SplitXText.Text = App.Edition == Product.Lite ? "(2～3)" : "(2～50)";
-                    SplitYText.Text = App.Edition == Product.Lite ? "(2～3)" : "(2～50)";
+                    SplitXText.Text = App.Edition == Edition.Lite ? "(2～3)" : "(2～50)";
+                    SplitYText.Text = App.Edition == Edition.Lite ? "(2～3)" : "(2～50)";
                     SplitDTextBox.IsEnabled = true;
                     _userInput.MeasureMethod = MeasureMethod.Diagonal;
                 }
@@ -776,8 +776,8 @@ namespace Talrovel.Measure.Flatness.Views
                 {
                     // LatticeAndDiagonal additionally requires even X and Y splits, as
                     // ValidateEdition checks; Lite allows only 2.
-                    SplitXText.Text = App.Edition == Product.Lite ? "(2)" : $"(2～50, {FindResource("LR_Meas_EvenNumber")})";
-                    SplitYText.Text = App.Edition == Product.Lite ? "(2)" : $"(2～50, {FindResource("LR_Meas_EvenNumber")})";
+                    SplitXText.Text = App.Edition == Edition.Lite ? "(2)" : $"(2～50, {FindResource("LR_Meas_EvenNumber")})";
+                    SplitYText.Text = App.Edition == Edition.Lite ? "(2)" : $"(2～50, {FindResource("LR_Meas_EvenNumber")})";
                     SplitDTextBox.IsEnabled = true;
                     _userInput.MeasureMethod = MeasureMethod.LatticeAndDiagonal;
                 }
@@ -923,7 +923,7 @@ namespace Talrovel.Measure.Flatness.Views
                 DeleteTemplateButton.IsEnabled = false;
                 return;
             }
-            if (App.Edition == Product.Lite)
+            if (App.Edition == Edition.Lite)
             {
                 CustomMessageBox.ShowMessage((string)FindResource("LR_Err001"), (string)FindResource("LR_ErrCat000"), CustomMessageBoxIcon.Error, CustomMessageBoxButton.OK);
                 return;
@@ -1085,7 +1085,7 @@ namespace Talrovel.Measure.Flatness.Views
                 // Re-enables the controls disabled after a file load; Lite then switches its
                 // template controls off again.
                 ControlHelper.SetEnabled(true, InputModePanel, Button_LevelnicSettings, ValueTypePanel, TemplateComboBox, MeasureMethodGrid, Grid_DirectionSettings, SaveTemplateCheckBox);
-                if (App.Edition == Product.Lite)
+                if (App.Edition == Edition.Lite)
                 {
                     TemplateComboBox.IsEnabled = false;
                     DeleteTemplateButton.IsEnabled = false;

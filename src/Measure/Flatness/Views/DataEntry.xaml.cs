@@ -16,9 +16,9 @@ global using System.Diagnostics;
 global using System.Text.RegularExpressions;
 global using System.Windows;
 global using System.Windows.Controls;
-global using System.Windows.Input;
 global using System.Windows.Media;
-global using System.Windows.Shapes;
+using System.Windows.Input;
+using System.Windows.Shapes;
 
 using System.Globalization;
 using System.Text;
@@ -2551,7 +2551,7 @@ public partial class DataEntry : Page
     private void OnClickDataSaveButton(object sender, RoutedEventArgs e)
     {
         // The free edition cannot save; its message appears before the file dialog.
-        if (App.Edition == AppEdition.Free) {
+        if (App.Edition == Edition.Free_License) {
             _ = CustomMessageBox.ShowMessage(
                 (string)FindResource("LR_Err001"),
                 (string)FindResource("LR_ErrCat000"),

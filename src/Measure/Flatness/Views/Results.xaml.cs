@@ -175,8 +175,8 @@ namespace Talrovel.Measure.Flatness.Views
                 CheckBox_CenterZero.IsEnabled = false;
             }
 
-            // The Open license edition cannot print.
-            if (App.Edition == LicenseEdition.Open)
+            // The free licence edition cannot print.
+            if (App.Edition == Edition.Free_License)
             {
                 Button_Print.IsEnabled = false;
             }

@@ -232,7 +232,7 @@ namespace Talrovel.Measure.PitchRoll.Views
         private void LoadDataControl_LoadFileClicked(object? sender, LoadMeasureDataViewModel e)
         {
             // ライセンスが有効かどうかを確かめて読み込みを制限
-            if (App.Edition == AppEditionType.Demo)
+            if (App.Edition == Edition.Demo)
             {
                 CustomMessageBox.ShowMessage((string)FindResource("LR_Err001"),
                     (string)FindResource("LR_ErrCat000"),

@@ -216,7 +216,7 @@ public partial class DataEntry : Page
         // The edition has to be known before the check below. In the free edition the load button
         // starts disabled, and the load and save handlers refuse as well.
         App.RequestLicense();
-        if (App.Edition == AppEdition.Free)
+        if (App.Edition == Edition.Free_License)
         {
             _measDataVm.LoadButtonEnabled = false;
         }
@@ -300,7 +300,7 @@ public partial class DataEntry : Page
     {
         // Loading is refused in the free edition here as well as by the disabled button. This path
         // can also be reached from the file-path constructor.
-        if (App.Edition == AppEdition.Free)
+        if (App.Edition == Edition.Free_License)
         {
             CustomMessageBox.ShowMessage(
                 (string)FindResource("LR_Err001"),
@@ -1108,7 +1108,7 @@ public partial class DataEntry : Page
     /// </summary>
     private void XYValue_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-        if (App.Edition == AppEdition.Free && int.Parse(TextBox_DataCount.Text) >= 10)
+        if (App.Edition == Edition.Free_License && int.Parse(TextBox_DataCount.Text) >= 10)
         {
             e.Handled = true;
             return;
@@ -1213,7 +1213,7 @@ public partial class DataEntry : Page
             return false;
         }
 
-        if (dataCount < 1 || (App.Edition == AppEdition.Free && dataCount > 10))
+        if (dataCount < 1 || (App.Edition == Edition.Free_License && dataCount > 10))
         {
             new CustomMessageBox(
                 (string)FindResource("LR_Err102"),
@@ -1654,7 +1654,7 @@ public partial class DataEntry : Page
     /// </summary>
     private void SaveData_Click(object sender, RoutedEventArgs e)
     {
-        if (App.Edition == AppEdition.Free)
+        if (App.Edition == Edition.Free_License)
         {
             CustomMessageBox.ShowMessage(
                 (string)FindResource("LR_Err001"),

@@ -185,7 +185,7 @@ namespace Talrovel.Measure.Straightness.Views
             TextBlock_MeasureInfo.Text += $"{(string)FindResource("LR_St_StartEndZeroSlope")}[mm/M] = {results.SideZeroSlope:F3}{Environment.NewLine}";
 
             // 印刷機能が無効なら印刷ボタンを無効に
-            if (App.Edition == Common.License.Edition.Free_License)
+            if (App.Edition == Edition.Free_License)
             {
                 Button_Print.IsEnabled = false;
             }
