@@ -202,7 +202,7 @@ public partial class App : Application
         await LicenseManager.StartAsync();
 
         // 設定読み込み
-        ConfigInfoManager configInfoManager = new(loadConfig: true, loadTemplate: true);
+        ConfigInfoManager configInfoManager = new(createWhenNotExist: true, loadFile: true);
         // The configured index selects which suffixed font-size set SetCommonFontSize copies into
         // the shared keys.
         SetCommonFontSize(configInfoManager.AppConfig.System.FontSize);

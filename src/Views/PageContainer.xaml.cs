@@ -10,7 +10,6 @@ using Talrovel.Common.Models;
 using Talrovel.Common.Services;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
-using Talrovel.Model;
 using Talrovel.Views.Settings;
 using Page = System.Windows.Controls.Page;
 

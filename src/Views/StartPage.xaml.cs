@@ -3,7 +3,6 @@ using Talrovel.Common.Services;
 using Talrovel.Common.ViewModels;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
-using Talrovel.Graph.GraphView;
 using Talrovel.Resources.UserControls.ViewModels;
 using System;
 using System.Windows;

@@ -45,6 +45,7 @@ public class ArrowVisual3D : ModelVisual3D
     public Point3D Point2 { get; set; }
     public double Diameter { get; set; } = 1;
     public Brush? Fill { get; set; }
+    public bool Visible { get; set; } = true;
 }
 
 /// <summary>A text label at a 3D position; the stand-in keeps its values.</summary>

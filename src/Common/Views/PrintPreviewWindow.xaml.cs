@@ -45,7 +45,7 @@ namespace Talrovel.Common.Views
         private async void OnClickPrintButton(object sender, RoutedEventArgs e)
         {
             // 評価版では機能を停止
-            if (App.Edition == Enums.SoftwareEdition.TrialVer)
+            if (App.Edition == Enums.Edition.Trial)
             {
                 // This is the same trial-edition block as in the Print command handler, applied
                 // here to the toolbar button.
@@ -89,7 +89,7 @@ namespace Talrovel.Common.Views
         private void OnPrintCommandCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
             // 評価版では機能を停止
-            if (App.Edition == Enums.SoftwareEdition.TrialVer)
+            if (App.Edition == Enums.Edition.Trial)
             {
                 // Disables the viewer's Print command in the trial edition. In other editions this
                 // handler leaves CanExecute untouched.
@@ -101,7 +101,7 @@ namespace Talrovel.Common.Views
         private void OnPrintCommandExecuted(object sender, ExecutedRoutedEventArgs e)
         {
             // 評価版かどうかを判定する
-            if (App.Edition == Enums.SoftwareEdition.TrialVer)
+            if (App.Edition == Enums.Edition.Trial)
             {
                 CustomMessageBox.ShowMessage((string)FindResource("LR_Err001"),
                     (string)FindResource("LR_ErrCat000"),

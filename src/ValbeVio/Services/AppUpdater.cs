@@ -21,6 +21,11 @@ internal class AppUpdater
     private const string UpdaterPath = "https://updates.example/product/talrovel/update/updater.exe";
     private const string VersionFilePath_SKLOG = "https://updates.example/product/sk-log/update/Version.txt";
 
+    /// <summary>
+    /// Where the update program is kept; App deletes its folder at start.
+    /// </summary>
+    public static string UpdateProgramPath => Path.Combine(App.LocalAppDataPath, "update", "updater.exe");
+
     public static uint LatestMajorVersion { get; set; }
     public static uint LatestMinorVersion { get; set; }
     public static uint LatestReleaseVersion { get; set; }

@@ -1,5 +1,3 @@
-using Talrovel.Common.Models.InfoFile;
-using Talrovel.Common.Resources.UserControls;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
 using Talrovel.Resources.UserControls;

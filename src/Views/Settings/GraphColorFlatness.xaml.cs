@@ -99,7 +99,7 @@ public partial class GraphColorFlatness : Page
         {
             OriginalValuesXY = _planeValues,
             OriginalValuesD = null,
-            MarkedValuesXY = Measure.Flatness.Logics.Calculation.MarkMinMax(_planeValuesStr, ref tmpMin, ref tmpMax),
+            MarkedValuesXY = Talrovel.Measure.Flatness.Logics.Calculation.MarkMinMax(_planeValuesStr, ref tmpMin, ref tmpMax),
             DifferenceLinePlus = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.DisplacementPlus),
             DifferenceLineMinus = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.DisplacementMinus),
             MeasuredLine = (SolidColorBrush)ColorHelper.GetBrushFromHex(_flGraph.MeasuredLine),

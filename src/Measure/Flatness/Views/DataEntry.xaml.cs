@@ -35,6 +35,7 @@ using Microsoft.Win32;
 using Serilog;
 using RJCP.IO.Ports;
 using ValueType = Talrovel.Enums.ValueType;
+using InputMode = Talrovel.Enums.InputMode;
 
 namespace Talrovel.Measure.Flatness.Views;
 
@@ -2228,7 +2229,7 @@ public partial class DataEntry : Page
                 results = calculation.ThreePointReferencesByDisplacementValue(results);
             }
 
-            results = calculation.MinimumZone(results);
+            results = calculation.MinimumZone(results, "", "");
         }
 
         // Stores the values back into the shared UserInputModel, skipping NaN entries, so the

@@ -15,7 +15,6 @@ using Talrovel.Common.Models;
 using Talrovel.Common.Services;
 using Talrovel.Common.ViewModels;
 using Talrovel.Common.Views;
-using Talrovel.Config.Dialog;
 using Talrovel.Enums;
 using Talrovel.Measure.PitchRoll.Models;
 using System.Windows;

@@ -26,6 +26,7 @@ using Talrovel.Common.Services;
 using Talrovel.Common.ViewModels;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
+using InputMode = Talrovel.Enums.InputMode;
 using Talrovel.Measure.Straightness.Logics;
 using Talrovel.Measure.Straightness.Models;
 using Talrovel.Resources.UserControls.ViewModels;
@@ -727,15 +728,15 @@ public partial class DataEntry : Page
                         if (_userInput.ResultType == StraightnessResultType.TwoAxis)
                         {
                             var parsed = DlData.StrToData2Axis(data, _levelnicFamily);
-                            _succeededReceive = parsed.success;
-                            _receiveX = parsed.x;
-                            _receiveY = parsed.y;
+                            _succeededReceive = parsed.IsGood;
+                            _receiveX = parsed.XValue;
+                            _receiveY = parsed.YValue;
                         }
                         else
                         {
                             var parsed = DlData.StrToData1Axis(data, _levelnicFamily);
-                            _succeededReceive = parsed.success;
-                            _receiveX = parsed.x;
+                            _succeededReceive = parsed.IsGood;
+                            _receiveX = parsed.Value;
                         }
 
                         if (_succeededReceive)
@@ -784,15 +785,15 @@ public partial class DataEntry : Page
                         if (_userInput.ResultType == StraightnessResultType.TwoAxis)
                         {
                             var parsed = DlData.StrToData2Axis(data, _levelnicFamily);
-                            _succeededReceive = parsed.success;
-                            _receiveX = parsed.x;
-                            _receiveY = parsed.y;
+                            _succeededReceive = parsed.IsGood;
+                            _receiveX = parsed.XValue;
+                            _receiveY = parsed.YValue;
                         }
                         else
                         {
                             var parsed = DlData.StrToData1Axis(data, _levelnicFamily);
-                            _succeededReceive = parsed.success;
-                            _receiveX = parsed.x;
+                            _succeededReceive = parsed.IsGood;
+                            _receiveX = parsed.Value;
                         }
 
                         if (!_succeededReceive)

@@ -163,10 +163,10 @@ namespace Talrovel.Measure.Straightness.Views
             // columns, one per point including the start point. The raw-data layout in SwitchData
             // has DataCount columns.
             _vmDataGridResult = new DataGridViewModel(3, userInput.DataCount + 1);
-            _vmDataGridResult.SetRowHeader("",
+            _vmDataGridResult.SetRowHeader("", [
                 (string)FindResource("LR_St_CumulativeHeight") + " [um]",
                 (string)FindResource("LR_St_StartEndZero") + " [um]",
-                (string)FindResource("LR_St_MinZoneMethod") + " [um]");
+                (string)FindResource("LR_St_MinZoneMethod") + " [um]"]);
             DataGridHelper.GenerateColumns(DataGrid_Result, _vmDataGridResult.ColumnCount, 3, -1);
 
             DataGrid_Result.DataContext = _vmDataGridResult;
@@ -372,10 +372,10 @@ namespace Talrovel.Measure.Straightness.Views
             if (displayData == DataGridData.Result)
             {
                 _vmDataGridResult = new(3, _userInput.DataCount + 1);
-                _vmDataGridResult.SetRowHeader("",
+                _vmDataGridResult.SetRowHeader("", [
                     (string)FindResource("LR_St_CumulativeHeight") + " [um]",
                     (string)FindResource("LR_St_StartEndZero") + " [um]",
-                    (string)FindResource("LR_St_MinZoneMethod") + " [um]");
+                    (string)FindResource("LR_St_MinZoneMethod") + " [um]"]);
                 DataGridHelper.GenerateColumns(DataGrid_Result, _vmDataGridResult.ColumnCount, 3, -1);
 
                 SetResultValuesToTable(_vmDataGridResult);
@@ -385,8 +385,8 @@ namespace Talrovel.Measure.Straightness.Views
                 // Raw mode is one row of DataCount measured values, numbered by point, with no '@'
                 // or '*' marks.
                 _vmDataGridResult = new(1, _userInput.DataCount);
-                _vmDataGridResult.SetRowHeader("",
-                    (string)FindResource("LR_Meas_MeasuredValue") + " [mm/M]");
+                _vmDataGridResult.SetRowHeader("", [
+                    (string)FindResource("LR_Meas_MeasuredValue") + " [mm/M]"]);
                 DataGridHelper.GenerateColumns(DataGrid_Result, _vmDataGridResult.ColumnCount, 3, 0);
 
                 SetValueToTable(

@@ -14,7 +14,6 @@ using Talrovel.Common.Services;
 using Talrovel.Common.ViewModels;
 using Talrovel.Common.Views;
 using Talrovel.Enums;
-using Talrovel.Helpers;
 using Talrovel.Measure.Straightness.Graphics;
 using Talrovel.Measure.Straightness.Models;
 using Talrovel.Measure.Straightness.Outputs;
