@@ -68,7 +68,7 @@ public partial class StartPage : Page
 			return;
 		}
 
-		if (MeasureDataManager.TryGetMeasurementFromJsonFile(_measDataVm.FilePath, out MeasureDataManager.Measurement? measurement, out string? errorMessage))
+		if (MeasureDataManager.TryGetMeasurementFromJsonFile(_measDataVm.FilePath, out MeasureDataManager.Measurement measurement, out string? errorMessage))
 		{
 			PageContainer.Current.NavigateToLoadedMeasurement(measurement!, _measDataVm.FilePath);
 		}
@@ -135,7 +135,7 @@ public partial class StartPage : Page
 			return;
 		}
 
-		if (MeasureDataManager.TryGetMeasurementFromJsonFile(recentItem.FilePath, out MeasureDataManager.Measurement? measurement, out string? errorMessage))
+		if (MeasureDataManager.TryGetMeasurementFromJsonFile(recentItem.FilePath, out MeasureDataManager.Measurement measurement, out string? errorMessage))
 		{
 			PageContainer.Current.NavigateToLoadedMeasurement(measurement!, recentItem.FilePath);
 		}
