@@ -11,6 +11,7 @@ using System.Windows.Media.Media3D;
 
 namespace HelixToolkit.Wpf;
 
+[ContentProperty(nameof(Children))]
 public class HelixViewport3D : ContentControl
 {
     private readonly Viewport3D _viewport = new();

@@ -71,6 +71,11 @@ public partial class GraphColorStraightness : Page
     private readonly bool _fadeinAnime;
     private bool _pageLoaded;
 
+    /// <summary>
+    /// False keeps Page_Unloaded from storing the page's object back, as in Levelnic.
+    /// </summary>
+    internal bool SaveOnUnload { get; set; } = true;
+
     public GraphColorStraightness(bool fadeinAnime = true)
     {
         // Starts hidden so the fade-in in Page_Loaded is the first thing shown.
@@ -121,6 +126,7 @@ public partial class GraphColorStraightness : Page
 
     private void Page_Unloaded(object sender, RoutedEventArgs e)
     {
+        if (!SaveOnUnload) return;
         // Stores the edited configuration object back under its shared key when the page is left.
         Application.Current.Properties[CiStraightnessGraph.AppPropsKey] = _stGraph;
     }

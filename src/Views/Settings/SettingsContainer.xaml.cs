@@ -151,7 +151,7 @@ namespace Talrovel.Views.Settings
                         await NavigateConfigAsync(new AppSystem(_changedFirstSource));
                         break;
                     case "Straightness":
-                        await NavigateConfigAsync(new StraightnessMeasurementSettings(_changedFirstSource));
+                        await NavigateConfigAsync(new GraphColorStraightness(_changedFirstSource));
                         break;
                     case "Flatness":
                         await NavigateConfigAsync(new FlatnessMeasurementSettings(_changedFirstSource));
@@ -313,7 +313,7 @@ namespace Talrovel.Views.Settings
                                  ?? throw new InvalidOperationException("The configuration file could not be found.");
 
             // 保存
-            var configInfoManager = new ConfigInfoManager(checkFileExist: false, checkDataEncoding: false) { AppConfig = _configInfo };
+            var configInfoManager = new ConfigInfoManager(createWhenNotExist: false, loadFile: false) { AppConfig = _configInfo };
 
             // 保存するのが目的なので、アプリプロパティを更新したあとはConfigInfoManager内の値を優先する（アプリプロパティ⇒ConfigInfoManager型で上書きハンドリングされていることを想定）
             Application.Current.Properties[ConfigInfo.AppPropsKey] = configInfoManager.AppConfig;
@@ -331,7 +331,7 @@ namespace Talrovel.Views.Settings
         private void Close_Click(object sender, RoutedEventArgs e)
         {
             // データエラーがあってもそのまま入れ替える
-            var configInfoManager = new ConfigInfoManager(checkFileExist: true, checkDataEncoding: true);
+            var configInfoManager = new ConfigInfoManager(createWhenNotExist: true, loadFile: true);
 
             // アプリプロパティも同様に入れ替える
             Application.Current.Properties[ConfigInfo.AppPropsKey] = configInfoManager.AppConfig;
@@ -349,7 +349,7 @@ namespace Talrovel.Views.Settings
             // Asks for confirmation first. Any result other than Yes leaves the settings and the
             // current page untouched.
             var msgBox = new CustomMessageBox(
-                text: (string)FindResource("LR_Msg005"),                        // 初期値に戻しますか?
+                message: (string)FindResource("LR_Msg005"),                        // 初期値に戻しますか?
                 title: (string)FindResource("LR_MsgCat000"),                    // 確認
                 icon: CustomMessageBoxIcon.Question,
                 button: CustomMessageBoxButton.YesNo);
@@ -363,20 +363,20 @@ namespace Talrovel.Views.Settings
                 var sender1 = Frame_Config.Content as Page;
 
                 // The page shown is captured before the navigation below replaces it. Only
-                // Levelnic and StraightnessMeasurementSettings get SaveOnUnload switched off, and
+                // Levelnic and GraphColorStraightness get SaveOnUnload switched off, and
                 // other page types are left as they are.
                 switch (sender1)
                 {
                     case Levelnic x:
                         x.SaveOnUnload = false;
                         break;
-                    case StraightnessMeasurementSettings x:
+                    case GraphColorStraightness x:
                         x.SaveOnUnload = false;
                         break;
                 }
 
                 // デフォルト値をセット（新規設定ファイル作成）
-                var configInfoManager = new ConfigInfoManager(checkFileExist: false, checkDataEncoding: false);
+                var configInfoManager = new ConfigInfoManager(createWhenNotExist: false, loadFile: false);
                 // A new config file is created and then loaded as AppConfig. LoadAndSetConfig then
                 // spreads the new aggregate over the section keys, so pages built afterwards read
                 // the default values.
@@ -407,7 +407,7 @@ namespace Talrovel.Views.Settings
                                 await NavigateConfigAsync(new AppSystem(true));
                                 break;
                             case "Straightness":
-                                await NavigateConfigAsync(new StraightnessMeasurementSettings(true));
+                                await NavigateConfigAsync(new GraphColorStraightness(true));
                                 break;
                             case "Flatness":
                                 await NavigateConfigAsync(new FlatnessMeasurementSettings(true));

@@ -8,7 +8,6 @@
  */
 using Talrovel.Common;
 using Talrovel.Measure.Straightness.Models;
-using static Talrovel.Common.Statics;
 using System;
 
 namespace Talrovel.Measure.Straightness.Logics
