@@ -2300,10 +2300,10 @@ namespace Talrovel.Measure.Flatness.Logics
                     if (!double.IsNaN(currentValue))
                     {
                         // A NaN passed in for a bound means that bound is found from this grid
-                        // alone, as a running minimum or maximum over every numeric cell.
+                        // alone; otherwise the passed bound joins the running minimum or maximum.
                         if (!double.IsNaN(minValue))
                         {
-                            Min = Math.Min(minValue, currentValue);
+                            Min = Math.Min(Min, Math.Min(minValue, currentValue));
                         }
                         else
                         {
@@ -2312,7 +2312,7 @@ namespace Talrovel.Measure.Flatness.Logics
 
                         if (!double.IsNaN(maxValue))
                         {
-                            Max = Math.Max(maxValue, currentValue);
+                            Max = Math.Max(Max, Math.Max(maxValue, currentValue));
                         }
                         else
                         {

@@ -74,7 +74,8 @@ public class Rockey2
 
     public static int RY2_Find()
     {
-        return _RY2_Find!.Invoke();
+        // A library that never loaded finds no dongle.
+        return _RY2_Find?.Invoke() ?? 0;
     }
 
     [return: MarshalAs(UnmanagedType.I4)]
