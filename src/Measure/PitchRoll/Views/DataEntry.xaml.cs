@@ -820,7 +820,7 @@ namespace Talrovel.Measure.PitchRoll.Views
         {
             // Enum.TryParse also accepts numeric text, so a number in the config can parse to a
             // family value; the check below still allows only the two two-axis models.
-            if (Enum.TryParse(_configInfo.Levelnic.YourLevelnic, out LevelnicFamily family))
+            if (Enum.TryParse(_configInfo.Levelnic.YourLevelnic.Replace('-', '_'), out LevelnicFamily family))
             {
                 if (family == LevelnicFamily.DL_mXY ||
                     family == LevelnicFamily.DL_SXY)
