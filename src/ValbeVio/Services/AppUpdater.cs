@@ -36,7 +36,7 @@ internal class AppUpdater
 
         try
         {
-            return await client.GetStringAsync(UpdateJsonPath);
+            return await client.GetStringAsync(IsRunOnLocalServer ? UpdateJsonPath_Local : UpdateJsonPath);
         }
         catch
         {
@@ -108,7 +108,11 @@ internal class AppUpdater
         using var client = new HttpClient();
         string zipPath;
 
-        if (Environment.Is64BitProcess)
+        if (IsRunOnLocalServer)
+        {
+            zipPath = UpdateZipPath_Local;
+        }
+        else if (Environment.Is64BitProcess)
         {
             zipPath = UpdateZipPath_x64;
         }
@@ -126,12 +130,22 @@ internal class AppUpdater
                 return false;
             }
 
-            using var fileStream = File.Create(zipPath);
+            // The zip and the updater are downloaded beside UpdateProgramPath, and the local copies are handed on.
+            Directory.CreateDirectory(Path.GetDirectoryName(UpdateProgramPath)!);
+            zipPath = Path.Combine(Path.GetDirectoryName(UpdateProgramPath)!, Path.GetFileName(zipPath));
 
-            await stream.CopyToAsync(fileStream);
+            using (var fileStream = File.Create(zipPath))
+            {
+                await stream.CopyToAsync(fileStream);
+            }
+            using (var updaterStream = await client.GetStreamAsync(IsRunOnLocalServer ? UpdaterPath_Local : UpdaterPath))
+            using (var updaterFile = File.Create(UpdateProgramPath))
+            {
+                await updaterStream.CopyToAsync(updaterFile);
+            }
 
             var path = Environment.ProcessPath;
-            Process.Start(new ProcessStartInfo(UpdaterPath) { Arguments = $"\"{zipPath}\" \"{path}\"", UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(UpdateProgramPath) { Arguments = $"\"{zipPath}\" \"{path}\"", UseShellExecute = false });
 
             Environment.Exit(0);
 
