@@ -162,6 +162,22 @@ class ClipboardCopier
     }
 
     /// <summary>
+    /// クリップボードにピッチ・ロール測定結果をコピー
+    /// </summary>
+    /// <returns></returns>
+    public string SetResultsData_Pr(IList<string> rowHeaders)
+    {
+        string ret = ConvertDoubleArrayToString(_arrays[0], 2, rowHeaders);
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            Clipboard.SetText(ret);
+            MessagePopup.Show(App.GetResource("LR_Msg_Copied"), 200, 2000, 300);
+        }
+        );
+        return ret;
+    }
+
+    /// <summary>
     /// データ文字列に変換
     /// </summary>
     /// <param name="array"></param>

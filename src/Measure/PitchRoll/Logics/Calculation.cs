@@ -7,6 +7,8 @@
 using Serilog;
 using System;
 using System.Linq;
+using Talrovel.Common.Helpers;
+using Talrovel.Enums;
 using Talrovel.Measure.PitchRoll.Models;
 using SkiaSharp;
 
@@ -162,6 +164,41 @@ namespace Talrovel.Measure.PitchRoll.Logics
                 if (d2[1, b] < ds)
                     ds = d2[1, b];
             }
+        }
+
+        /// <summary>
+        /// PITCH演算: 測定軸に応じた演算1と演算2を実行し、結果を返す
+        /// </summary>
+        /// <param name="lKijyun"></param> 基準ロジック(左=1、右=2)
+        public ResultsModel ExecuteAllCalculation(int lKijyun)
+        {
+            // Split divisions give Split + 1 points: Keisan1X/1Y take the point count, Keisan2XY
+            // the division count, and both rows of d1 and d2 hold one column per point.
+            var n = _userInput.Split;
+            var d1 = new double[2, n + 1];
+            var d2 = new double[2, n + 1];
+            if (_userInput.MeasureAxis == Axis.X)
+                Keisan1X(lKijyun, _userInput.FeedPitch, n + 1, _userInput.RollLength, _userInput.MeasuredData, d1);
+            else
+                Keisan1Y(lKijyun, _userInput.FeedPitch, n + 1, _userInput.RollLength, _userInput.MeasuredData, d1);
+            Keisan2XY(n, d1, d2, out var dm, out var ds);
+
+            // Row 1 holds values at columns 0 to n - 1 only, the range Keisan2XY reads.
+            var cumulative = ArrayHelper.Convert2DToJaggedSkipNaN(d1);
+            var height = ArrayHelper.Convert2DToJaggedSkipNaN(d2);
+            var rollHeight = height[1][..n];
+            return new ResultsModel
+            {
+                RefCumulativeHeight = cumulative[0],
+                RollCumulativeHeight = cumulative[1][..n],
+                RefHeight = height[0],
+                RollHeight = rollHeight,
+                RollDiff = rollHeight.Select((h, b) => h - height[0][b]).ToArray(),
+                MaxDiff = dm - ds,
+                // Keisan2XY subtracts the slope per point from both rows, then row 1's first value.
+                RefSlopeCorrection = d1[0, n] / n,
+                RollSlopeCorrection = d1[1, 0],
+            };
         }
 
         private static double ParseDouble(string value)

@@ -5,9 +5,9 @@
  * TextChanged handlers, which do nothing until Page_Loaded sets _pageLoaded. Loading a file copies
  * the stored model, pushes it back into the controls with UpdateUiFromModel, then disables
  * editing. NextStep_Click reads its own button text as a step marker: the start label opens the
- * serial port, any other label copies the grid into the model, builds a Calculation and navigates
- * to Results. The serial receive handlers and Acquisition_Click share the last parsed reading
- * through _commRec.
+ * serial port, any other label copies the grid into the model (a loaded file's data is kept),
+ * calculates and navigates to Results. The serial receive handlers and Acquisition_Click share the
+ * last parsed reading through _commRec.
  */
 using Talrovel.Common;
 using Talrovel.Common.Helpers;
@@ -607,8 +607,8 @@ namespace Talrovel.Measure.PitchRoll.Views
 
         /// <summary>
         /// The button label is the step marker: with the start label and level input it checks the
-        /// level model and opens the port; in any other case it validates the grid, constructs the
-        /// Calculation from _userInput and navigates to Results.
+        /// level model and opens the port; in any other case it validates the grid, calculates from
+        /// _userInput and navigates to Results.
         /// </summary>
         private async void NextStep_Click(object sender, RoutedEventArgs e)
         {
@@ -621,7 +621,8 @@ namespace Talrovel.Measure.PitchRoll.Views
             }
 
             // キー入力の場合 または Levelnic経由での算出結果表示指示の場合は これまでの測定値に対する次ステップに進むので、測定値を取得する
-            if (_userInput.InputMode == InputMode.Key || _userInput.InputMode == InputMode.Levelnic && (string)NextStepButton.Content == _nextStepButtonCalculateResult)
+            // A loaded file's data is kept: the grid does not show it.
+            if (!_viewMode && (_userInput.InputMode == InputMode.Key || _userInput.InputMode == InputMode.Levelnic && (string)NextStepButton.Content == _nextStepButtonCalculateResult))
             {
                 // A gap between entered values stops the step here with an error message.
                 if (!SetMeasuredData()) return;
@@ -636,19 +637,33 @@ namespace Talrovel.Measure.PitchRoll.Views
                 }
                 else
                 {
-                    // Both navigation paths fade the page out before navigating, so the transition
-                    // finishes before Results replaces it.
-                    _ = new Measure.PitchRoll.Logics.Calculation(_userInput);
-                    await Talrovel.Views.PageTransition.FadeOutAsync(this);
-                    this.NavigationService.Navigate(new Results(_userInput, new ResultsModel()));
+                    await ShowResultsAsync();
                 }
             }
             else
             {
-                _ = new Measure.PitchRoll.Logics.Calculation(_userInput);
-                await Talrovel.Views.PageTransition.FadeOutAsync(this);
-                this.NavigationService.Navigate(new Results(_userInput, new ResultsModel()));
+                await ShowResultsAsync();
             }
+        }
+
+        /// <summary>
+        /// Calculates with the left side as reference and navigates to Results, or shows an error
+        /// and stays when the data do not hold four rows of Split + 1 points.
+        /// </summary>
+        private async Task ShowResultsAsync()
+        {
+            if (_userInput.Split < 1 || _userInput.MeasuredData.GetLength(0) < 4 || _userInput.MeasuredData.GetLength(1) <= _userInput.Split)
+            {
+                new CustomMessageBox((string)FindResource("LR_Err102"),
+                    (string)FindResource("LR_ErrCat100"),
+                    CustomMessageBoxIcon.Error, CustomMessageBoxButton.OK).ShowDialog();
+                return;
+            }
+            var results = new Measure.PitchRoll.Logics.Calculation(_userInput).ExecuteAllCalculation(1);
+            // Both navigation paths fade the page out before navigating, so the transition
+            // finishes before Results replaces it.
+            await Talrovel.Views.PageTransition.FadeOutAsync(this);
+            this.NavigationService.Navigate(new Results(_userInput, results));
         }
 
         /// <summary>
