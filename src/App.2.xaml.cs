@@ -27,11 +27,6 @@ namespace Talrovel
         private readonly byte[] DecryptIV_x86 = Convert.FromBase64String("PLACEHOLDERIVX86AAAAAA==");
 
         /// <summary>
-        /// 一時ファイルの展開先ディレクトリを取得。
-        /// </summary>
-        public static string? TempFileDirectory { get; private set; }
-
-        /// <summary>
         /// 機能ライセンスを取得。
         /// </summary>
         public static uint FeatureLicense { get; private set; } = 0;

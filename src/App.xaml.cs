@@ -5,7 +5,8 @@
  * events overwrite the shared static Edition, FeatureLicense and SerialCode. After that it loads
  * settings, applies the font size and language, stores the config in application properties and
  * shows MainWindow. The data folder must be settled before the library path is built, and OnExit
- * frees the native module and stops the license manager.
+ * frees the native module, deletes the run's temp folder (TempFileDirectory, made after the data
+ * folder) and stops the license manager.
  */
 using System;
 using System.Windows;
@@ -77,6 +78,11 @@ public partial class App : Application
             "TALROVEL"
         );
 
+    /// <summary>
+    /// 一時ファイルの展開先ディレクトリを取得。
+    /// </summary>
+    public static string? TempFileDirectory { get; private set; }
+
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -134,6 +140,13 @@ public partial class App : Application
             dir.Attributes = FileAttributes.Hidden;
             Log.Information("A folder was created in an unspecified location.");
         }
+
+        // Create temp folder
+        // A fresh GUID directory on every run keeps simultaneous instances from overwriting
+        // each other's temporary files. OnExit deletes the directory.
+        string tempDirectory = Path.Combine(Path.GetTempPath(), "talrovel_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(tempDirectory);
+        TempFileDirectory = tempDirectory;
 
         //Only when no DLL file has been stored yet
         if ((Environment.Is64BitProcess &&
@@ -259,6 +272,20 @@ public partial class App : Application
     protected override async void OnExit(ExitEventArgs e)
     {
         NativeDllLoader.TryFreeLibrary(Rockey2.ModuleHandle);
+
+        try
+        {
+            // An empty or already removed directory is skipped. Any deletion error is logged but
+            // does not stop shutdown.
+            if (!string.IsNullOrEmpty(TempFileDirectory) && Directory.Exists(TempFileDirectory))
+            {
+                Directory.Delete(TempFileDirectory, true);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, ex.Message);
+        }
 
         if (LicenseManager != null)
         {

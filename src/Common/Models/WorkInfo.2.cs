@@ -21,9 +21,5 @@ namespace Talrovel.Common.Models
         /// 作業説明
         /// </summary>
         public string Description { get; set; } = "";
-        /// <summary>
-        /// 作業日付
-        /// </summary>
-        public string MeasureDate { get; set; } = "";
     }
 }

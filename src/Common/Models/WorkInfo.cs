@@ -24,4 +24,9 @@ public class WorkInfo
     /// 説明
     /// </summary>
     public string Description { get; set; } = "";
+
+    /// <summary>
+    /// 作業日付
+    /// </summary>
+    public string MeasureDate { get; set; } = "";
 }
