@@ -24,11 +24,11 @@ namespace Talrovel.Measure.Flatness
         {
             Models.ResultsModel results = new Models.ResultsModel();
 
-            SplitX = flInfo.DirectionInfoX.Split;
-            SplitY = flInfo.DirectionInfoY.Split;
-            SplitD = flInfo.DirectionInfoD.Split;
-            PitchX = flInfo.DirectionInfoX.Pitch;
-            PitchY = flInfo.DirectionInfoY.Pitch;
+            SplitX = (ushort)flInfo.DirectionInfoX.Split;
+            SplitY = (ushort)flInfo.DirectionInfoY.Split;
+            SplitD = (ushort)flInfo.DirectionInfoD.Split;
+            PitchX = (ushort)flInfo.DirectionInfoX.Pitch;
+            PitchY = (ushort)flInfo.DirectionInfoY.Pitch;
             Method = flInfo.MeasureMethod;
 
             results.ThreePointZero.DataXY = new double[SplitX + 1, SplitY + 1];

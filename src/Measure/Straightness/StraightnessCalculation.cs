@@ -60,7 +60,7 @@ namespace Talrovel.Measure.Straightness
             ResultsModel rtVal = new ResultsModel();
 
             //2.Total Height
-            if (_stInfo.ValueType == ValueType.Angular)
+            if (_stInfo.ValueType == Enums.ValueType.Angular)
             {
                 rtVal.TotalHeight = CalculateTotalHeight(data);
             }

@@ -498,7 +498,7 @@ internal class FlPrint
 
         // The graph draws into the canvas it is given and stays in _planeGraph, because the result
         // tables read its marked values later.
-        _planeGraph = new(canvas, _flInfo)
+        _planeGraph = new(canvas, new UserInputModel { MeasureMethod = _flInfo.MeasureMethod, DirectionInfoX = _flInfo.DirectionInfoX, DirectionInfoY = _flInfo.DirectionInfoY, DirectionInfoD = _flInfo.DirectionInfoD })
         {
             IndicatorScale = 2.0f
         };
