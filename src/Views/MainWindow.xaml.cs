@@ -56,6 +56,7 @@ namespace Talrovel.Views
                 To = 0,
                 Duration = TimeSpan.FromMilliseconds(250)
             };
+            TransitionFadeIn = _fadeInAnimation;
 
             InitializeComponent();
 
