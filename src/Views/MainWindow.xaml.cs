@@ -37,7 +37,11 @@ namespace Talrovel.Views
         /// Commands that SuppressNavigationCommand marks handled; membership is checked with
         /// Contains, so a command matches only if it equals an entry.
         /// </summary>
-        private static readonly ICommand[] DisabledNavigationCommands;
+        private static readonly ICommand[] DisabledNavigationCommands =
+        {
+            NavigationCommands.BrowseBack, NavigationCommands.BrowseForward, NavigationCommands.BrowseStop,
+            NavigationCommands.Refresh, NavigationCommands.NavigateJournal
+        };
 
         public static DoubleAnimation TransitionFadeIn { get; private set; }
 
