@@ -115,9 +115,8 @@ namespace Talrovel.Measure.Flatness.Views
             _configInfo = App.Current.Properties[ConfigInfo.AppPropsKey] as ConfigInfo ?? throw new InvalidOperationException("構成ファイルの情報が見つかりませんでした。");
 
             PageContainer.Current.SetHeaderColor(2);
-            // No method radio is checked in the XAML, so SetMeasureInfo takes its final branch
-            // here and shows the EqualDiagonal figures. UpdateResult rebuilds the text after
-            // loading.
+            // The XAML checks the minimum-zone radio, so SetMeasureInfo shows its figures here.
+            // UpdateResult rebuilds the text after loading.
             SetMeasureInfo();
             App.RequestLicense();
             
@@ -583,8 +582,7 @@ namespace Talrovel.Measure.Flatness.Views
             }
             else
             {
-                // Reached for EqualDiagonal, and also when no method radio is checked, as during
-                // construction.
+                // Reached for EqualDiagonal, and also when no method radio is checked.
                 if (isCenterZero)
                 {
                     _resultsVm.IntegerDigitCount = _results.EqualDiagonal_CenterZero.IntegerDigitCount;
