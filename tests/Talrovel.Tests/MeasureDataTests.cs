@@ -6,6 +6,8 @@ using static Talrovel.Common.Services.MeasureDataManager;
 
 namespace Talrovel.Tests;
 
+// Loading sets MeasureDataManager's shared data, so these classes do not run side by side.
+[Collection("Saved measurement data")]
 public class MeasureDataTests
 {
     private static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory().FullName, name);
