@@ -85,7 +85,7 @@ namespace Talrovel.Measure.PitchRoll.Views
         private LevelnicFamily _useLevelnic;
 
         private readonly WorkInfoInputViewModel _workInfoVm = new();
-        private readonly DataGridViewModel _dataGridVm;
+        private DataGridViewModel _dataGridVm;
 
         /// <summary>
         /// Both button labels are read from resources once and compared later by string equality in
@@ -528,6 +528,7 @@ namespace Talrovel.Measure.PitchRoll.Views
                     TB.Background = DefaultColor;
                     _userInput.Split = value;
                     ApplyPitchLength();
+                    ResizeDataGrid(value);
                 }
             }
             else
@@ -535,6 +536,19 @@ namespace Talrovel.Measure.PitchRoll.Views
                 TB.Background = HighlightColor;
                 _userInput.Split = -1;
             }
+        }
+
+        /// <summary>
+        /// Makes the grid anew for an accepted split: the X and Y readings of one side, then of the
+        /// other, each of Split + 1 points, as the calculation reads them. Typed values are dropped.
+        /// </summary>
+        private void ResizeDataGrid(int split)
+        {
+            _dataGridVm = new(4, split + 1);
+            _dataGridVm.SetRowHeader(string.Empty, new string[] { "X", "Y", "X", "Y" });
+            DataGridHelper.GenerateColumns(ValueDataGrid, _dataGridVm.ColumnCount, 2, 0);
+            ValueDataGrid.DataContext = _dataGridVm;
+            ValueDataGrid.ItemsSource = _dataGridVm.Items;
         }
 
         /// <summary>
@@ -877,6 +891,14 @@ namespace Talrovel.Measure.PitchRoll.Views
             if (_dataGridVm.IsContainEmptyCellAtBetweenData())
             {
                 new CustomMessageBox((string)FindResource("LR_Err100"),
+                    (string)FindResource("LR_ErrCat100"),
+                    CustomMessageBoxIcon.Error, CustomMessageBoxButton.OK).ShowDialog();
+                return false;
+            }
+            // Trailing empty cells leave fewer points than the split asks for.
+            if (_dataGridVm.IsContainEmptyCell())
+            {
+                new CustomMessageBox((string)FindResource("LR_Err102"),
                     (string)FindResource("LR_ErrCat100"),
                     CustomMessageBoxIcon.Error, CustomMessageBoxButton.OK).ShowDialog();
                 return false;
