@@ -198,7 +198,7 @@ public class ConfigInfoManager
         ciStraightnessGraph.Straightness = Read(section, "Straightness", "#ffa500");
         ciStraightnessGraph.ReferenceLine = Read(section, "ReferenceLine", "#a9a9a9");
         ciStraightnessGraph.GridLine = Read(section, "GridLine", "#a9a9a9");
-        ciStraightnessGraph.Background = Read(section, "Background", "#fff1f0");
+        ciStraightnessGraph.Background = Read(section, "Background", "#fffff0");
         return ciStraightnessGraph;
     }
 
