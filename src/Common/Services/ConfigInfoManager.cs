@@ -208,7 +208,7 @@ namespace Talrovel.Common.Services
                 Straightness = this.Read("StGraph", "Straightness", "#ffa500"),
                 ReferenceLine = this.Read("StGraph", "ReferenceLine", "#a9a9a9"),
                 GridLine = this.Read("StGraph", "GridLine", "#a9a9a9"),
-                Background = this.Read("StGraph", "Background", "#fff1f0"),
+                Background = this.Read("StGraph", "Background", "#fffff0"),
             };
             return sg;
         }
