@@ -83,8 +83,7 @@ namespace Talrovel.Common.Services
         {
             bool result = true;
             // Only the extension is checked here; an unrecognised or missing extension leaves the
-            // current data untouched and still returns true, so the return value never reports a
-            // failed load.
+            // current data untouched and returns false.
             if (IsValidFilePath()) {
                 switch (_measurement) {
                     case Measurement.Straightness:
@@ -97,6 +96,9 @@ namespace Talrovel.Common.Services
                         FlatnessTemplateData = ParseFlatnessTemplateData(FilePath);
                         break;
                 }
+            }
+            else {
+                result = false;
             }
             return result;
         }
@@ -587,10 +589,8 @@ namespace Talrovel.Common.Services
                     "テンプレート名重複", CustomMessageBoxIcon.Warning, CustomMessageBoxButton.OKCancel);
                 cmb.ShowDialog();
                 if (cmb.Result == CustomMessageBoxResult.OK) {
-                    // Choosing "overwrite" still writes a new timestamped file; the older file
-                    // with the same Name stays, so GetTemplateNames will then return that name
-                    // twice.
-                    File.WriteAllText(Path.Combine(TemplateFolderName, $"{DateTime.Now.ToString("yyyyMMdd-HHmmss")}.json"), json);
+                    // Choosing "overwrite" writes over the existing file that has the same Name.
+                    File.WriteAllText(Directory.GetFiles(TemplateFolderName)[Array.IndexOf(GetTemplateNames(), FlatnessTemplateData.Name)], json);
                     return true;
                 }
                 else return false;
