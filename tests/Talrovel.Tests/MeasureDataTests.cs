@@ -77,5 +77,9 @@ public class MeasureDataTests
         File.WriteAllText(broken, "{ \"JsonFileType\": ");
         Assert.False(TryGetMeasurementFromJsonFile(broken, out _, out var unreadable));
         Assert.StartsWith("LR_Err303", unreadable);
+
+        File.WriteAllText(broken, "[]");
+        Assert.False(TryGetMeasurementFromJsonFile(broken, out _, out var notAnObject));
+        Assert.StartsWith("LR_Err303", notAnObject);
     }
 }

@@ -104,7 +104,7 @@ namespace Talrovel.Common.Services
 
                 return true;
             }
-            catch (Exception ex) when (ex is IOException || ex is JsonException)
+            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is InvalidOperationException || ex is UnauthorizedAccessException)
             {
                 // Read failures and malformed JSON become a message carrying the exception text;
                 // other exception types leave the method.
@@ -913,7 +913,7 @@ namespace Talrovel.Common.Services
         /// Tags the template so it passes the FL-TEMPLATE check when loaded back, then writes it
         /// into the template folder under a yyyyMMdd-HHmmss timestamp file name. If a stored
         /// template already has the same Name, the user is asked first. Cancel returns false with
-        /// nothing written, and OK writes a new timestamped file.
+        /// nothing written, and OK replaces the stored files of that Name with a new timestamped file.
         /// </summary>
         private bool SaveDataForFlatnessTemplate()
         {
@@ -943,6 +943,19 @@ namespace Talrovel.Common.Services
                 cmb.ShowDialog();
                 if (cmb.Result == CustomMessageBoxResult.OK)
                 {
+                    foreach (string path in GetTemplateFilePaths())
+                    {
+                        MeasureDataManager fm = new MeasureDataManager(MeasureDataManager.Measurement.FlatnessTemplate)
+                        {
+                            FilePath = path
+                        };
+
+                        if (fm.LoadData() && fm.FlatnessTemplateData.Name == this.FlatnessTemplateData.Name)
+                        {
+                            File.Delete(path);
+                        }
+                    }
+
                     saveFileName = Path.Combine(TemplateFolderName, DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".json");
                     File.WriteAllText(saveFileName, jsonString);
                     return true;
@@ -980,7 +993,7 @@ namespace Talrovel.Common.Services
                 {
                     JsonFileType = JsonFileTypePitchRoll,
                     Date = DateTime.Now.ToString(),
-                    ManagerVersion = -1,
+                    ManagerVersion = MeasureDataManager.ManagerVersion,
                     UserInput = new UserInputModelForJson
                     {
                         InputMode = this.PitchRollInput.InputMode,
