@@ -111,7 +111,12 @@ namespace Talrovel.Common.Services
                     }));
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                // 受信エラーをUIスレッドで通知する
+                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    MessageBox.Show(ex.Message, "Serial communication error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }));
             }
         }
     }
