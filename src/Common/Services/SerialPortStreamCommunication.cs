@@ -24,6 +24,7 @@ internal class SerialPortStreamCommunication : IDisposable
     /// so it alone decides how the text is read.
     /// </summary>
     private readonly Encoding _encoding;
+    private readonly Decoder _decoder;
     private bool _disposed;
     public string Terminator { get; set; } = "\r\n";
 
@@ -35,6 +36,7 @@ internal class SerialPortStreamCommunication : IDisposable
     public SerialPortStreamCommunication(PortInfo info)
     {
         _encoding = info.Encoding;
+        _decoder = _encoding.GetDecoder();
         // The System.IO.Ports enums are mapped to RJCP's: StopBits.None becomes one stop bit and
         // XOnXOff becomes XOn. Any value outside the known cases falls back to no parity, one stop
         // bit or no handshake.
@@ -85,7 +87,7 @@ internal class SerialPortStreamCommunication : IDisposable
 
             var received = new byte[availableBytes];
             // Read can return fewer bytes than requested, so only bytesRead bytes are decoded
-            // below, each chunk on its own.
+            // below; a character split across chunks is held by the decoder until completed.
             var bytesRead = _port.Read(received, 0, received.Length);
 
             // SerialDataReceivedEventArgs.EventType が DSRChanged / CDChanged などでもこのハンドラに来るため、
@@ -95,7 +97,9 @@ internal class SerialPortStreamCommunication : IDisposable
                 return;
             }
 
-            var receivedText = _encoding.GetString(received, 0, bytesRead);
+            var chars = new char[_decoder.GetCharCount(received, 0, bytesRead)];
+            var charsDecoded = _decoder.GetChars(received, 0, bytesRead, chars, 0);
+            var receivedText = new string(chars, 0, charsDecoded);
             Log.Debug("SerialPortStream data received. Port={PortName}, Length={Length}", _port.PortName, receivedText.Length);
             _buffer.Append(receivedText);
 
