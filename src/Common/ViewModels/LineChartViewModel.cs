@@ -193,7 +193,7 @@ namespace Talrovel.Common.ViewModels
         public SolidColorPaint CreateYAxisSeparatorsPaint()
         {
             // Gridlines use GridLineColor with an even 3-on, 3-off dash.
-            using var paint = new SolidColorPaint
+            var paint = new SolidColorPaint
             {
                 Color = GridLineColor,
                 StrokeThickness = 1,
