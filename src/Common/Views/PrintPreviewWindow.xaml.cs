@@ -19,6 +19,9 @@ namespace Talrovel.Common.Views
     public partial class PrintPreviewWindow : Window
     {
         private readonly FixedDocument _document;
+        // The listed queues are used for printing later, so the server stays open until the
+        // window closes.
+        private readonly LocalPrintServer _localPrintServer = new LocalPrintServer();
 
         /// <summary>
         /// コンストラクタ
@@ -37,6 +40,7 @@ namespace Talrovel.Common.Views
 
             // プリンタ一覧を読み込む
             LoadPrinters();
+            Closed += (sender, e) => _localPrintServer.Dispose();
         }
 
         /// <summary>
@@ -127,12 +131,11 @@ namespace Talrovel.Common.Views
         /// </summary>
         private void LoadPrinters()
         {
-            LocalPrintServer localPrintServer = new LocalPrintServer();
             // Queues are sorted by full name. The default is matched by FullName because the list
             // holds separate PrintQueue objects. With no match the first queue is chosen, and with
             // no queues the selection stays null.
-            PrintQueue defaultPrintQueue = localPrintServer.DefaultPrintQueue;
-            var printQueues = localPrintServer.GetPrintQueues()
+            PrintQueue defaultPrintQueue = _localPrintServer.DefaultPrintQueue;
+            var printQueues = _localPrintServer.GetPrintQueues()
                 .OrderBy(queue => queue.FullName)
                 .ToList();
 
