@@ -286,9 +286,8 @@ namespace Talrovel.Measure.Flatness
             double[,] data2 = resultsModel.BaseDataY;
             double[,] data4 = resultsModel.BaseDataD;
 
-            // Holds only 21 entries, so this path indexes past the end when SplitX or SplitY
-            // exceeds 20.
-            double[] s = new double[21];
+            // Holds one entry per point up to the split limit on either axis.
+            double[] s = new double[MaxSplit + 1];
             double ans, aBase;
             int index1;
             double diff;
@@ -414,7 +413,7 @@ namespace Talrovel.Measure.Flatness
                     else
                     {
                         diff = (resultsModel.ThreePointZero.DataD[1, (int)Math.Truncate((double)(SplitD / 2))] + resultsModel.ThreePointZero.DataD[1, (int)Math.Truncate((double)(SplitD / 2)) + 1]) / 2;
-                        ans = ((resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)(SplitD / 2))] + resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)(SplitD / 2)) + 1]) / 2 - diff) / (SplitD / 2);
+                        ans = ((resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)(SplitD / 2))] + resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)(SplitD / 2)) + 1]) / 2 - diff) / (SplitD / 2.0);
                     }
                     for (int i = 0; i <= SplitD; i++)
                     {
@@ -525,11 +524,10 @@ namespace Talrovel.Measure.Flatness
         public Models.ResultsModel MinimumZone(Models.ResultsModel resultsModel, string restoreX, string restoreY)
         {
             int cnt;
-            // Sized for a 20×20 grid plus the 1-based start; more extreme points than 441 overflow
-            // these arrays.
-            int[] s = new int[(20 + 1) * (20 + 1) + 1];
-            int[] t = new int[(20 + 1) * (20 + 1) + 1];
-            int[] sign = new int[(20 + 1) * (20 + 1) + 1];
+            // Sized for the largest grid allowed by the split limit plus the 1-based start.
+            int[] s = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
+            int[] t = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
+            int[] sign = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
             int intDaiCount = 0;
             double max, min;
 
@@ -1751,11 +1749,11 @@ namespace Talrovel.Measure.Flatness
                     if (!double.IsNaN(value))
                     {
                         // When a bound is passed in (not NaN), each value is compared against that
-                        // bound rather than the running result, so localMin and localMax end up
-                        // from the last numeric cell only.
+                        // bound and the running result, so the passed bounds also count as
+                        // extremes.
                         if (!double.IsNaN(minValue))
                         {
-                            localMin = Math.Min(minValue, value);
+                            localMin = Math.Min(localMin, Math.Min(minValue, value));
                         }
                         else
                         {
@@ -1763,7 +1761,7 @@ namespace Talrovel.Measure.Flatness
                         }
                         if (!double.IsNaN(maxValue))
                         {
-                            localMax = Math.Max(maxValue, value);
+                            localMax = Math.Max(localMax, Math.Max(maxValue, value));
                         }
                         else
                         {
