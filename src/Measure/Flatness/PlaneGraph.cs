@@ -244,12 +244,32 @@ namespace Talrovel.Measure.Flatness
         /// </summary>
         public void DrawMeasuredPlane()
         {
+            // The automatic scale is the rounded-up largest absolute value. It is shown in the
+            // legend when Scale is 0 and is the ratio base when Scale is set.
+            if (OriginalValuesD == null)
+            {
+                var (min, max) = ArrayHelper.GetMinMax(OriginalValuesXY);
+                // For example, a minimum of -4.6 and a maximum of 3.2 give Ceiling(4.6) = 5 µm.
+                _autoScale = (int)Math.Ceiling(FindMax(Math.Abs(min), Math.Abs(max)));
+            }
+            else
+            {
+                var (minXY, maxXY) = ArrayHelper.GetMinMax(OriginalValuesXY);
+                var (minD, maxD) = ArrayHelper.GetMinMax(OriginalValuesD);
+
+                _autoScale = (int)Math.Ceiling(FindMax(
+                Math.Abs(minXY),
+                Math.Abs(maxXY),
+                Math.Abs(minD),
+                Math.Abs(maxD)));
+            }
+
             // 倍率が指定されていたら、最大変位量を調整
             if (Scale != 0)
             {
-                // Ratio of the last automatic scale to the requested one. For example, auto 8 µm
+                // Ratio of the automatic scale to the requested one. For example, auto 8 µm
                 // and Scale 4 µm give 2, so every deviation is drawn twice as tall. _autoScale is
-                // set at the end of the previous draw, so on the first draw it may still be 0.
+                // taken from the current data above.
                 double scaleAdjustment = (double)_autoScale / Scale;
                 // The ratio is applied only while the value still equals the default, so redrawing
                 // with the same Scale does not compound it.
@@ -490,7 +510,7 @@ namespace Talrovel.Measure.Flatness
 
                 // Only the first array (the diagonal values) is rescaled. The grid values serve
                 // only as input for the shared maximum.
-                _changeRateOfRangeD = ChangeRateNormalizeArray(dValues, xyValues);
+                _changeRateOfRangeD = ChangeRateNormalizeArray(dValues, OriginalValuesXY!);
 
                 _pointMoveD = new double[_pointPositionsD.GetLength(0), _pointPositionsD.GetLength(1)];
 
@@ -605,30 +625,12 @@ namespace Talrovel.Measure.Flatness
                 }
             }
 
-            // A fixed Scale is shown as given. Otherwise the legend shows the rounded-up largest
-            // absolute value, which also becomes the ratio base for the next draw.
+            // A fixed Scale is shown as given. Otherwise the legend shows the automatic scale
+            // computed at the start of this draw.
             if (Scale > 0)
             {
                 DrawDirectionIndicator(Scale, IndicatorScale);
                 return;
-            }
-
-            if (OriginalValuesD == null)
-            {
-                var (min, max) = ArrayHelper.GetMinMax(OriginalValuesXY);
-                // For example, a minimum of -4.6 and a maximum of 3.2 give Ceiling(4.6) = 5 µm.
-                _autoScale = (int)Math.Ceiling(FindMax(Math.Abs(min), Math.Abs(max)));
-            }
-            else
-            {
-                var (minXY, maxXY) = ArrayHelper.GetMinMax(OriginalValuesXY);
-                var (minD, maxD) = ArrayHelper.GetMinMax(OriginalValuesD);
-
-                _autoScale = (int)Math.Ceiling(FindMax(
-                Math.Abs(minXY),
-                Math.Abs(maxXY),
-                Math.Abs(minD),
-                Math.Abs(maxD)));
             }
 
             DrawDirectionIndicator(_autoScale, IndicatorScale);
