@@ -504,7 +504,10 @@ internal class FlPrint
         };
         // The reference plane is drawn first so that the measured plane drawn afterwards sits on
         // top of it.
-        _planeGraph.DrawReferencePlane();
+        if (IsReferencePlane)
+        {
+            _planeGraph.DrawReferencePlane();
+        }
 
         double min, max;
         // Both values are NaN and are passed only because MarkMinMax takes them by ref. What it
