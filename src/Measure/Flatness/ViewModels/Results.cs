@@ -139,7 +139,7 @@ namespace Talrovel.Measure.Flatness.ViewModels
             SwitchData = new RelayCommand(_ => SwitchDataToggle());
 
             _userInput = userInput ?? throw new ArgumentNullException(nameof(userInput));
-            _results = results ?? throw new ArgumentNullException(nameof(_results));
+            _results = results ?? throw new ArgumentNullException(nameof(results));
 
             // Lattice and ThreePointing carry no diagonal grid, so label B starts empty; every
             // other method starts with the diagonal label. The field is set directly, so no change
