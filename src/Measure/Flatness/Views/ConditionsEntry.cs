@@ -848,9 +848,9 @@ namespace Talrovel.Measure.Flatness.Views
         public void RefreshLevelnicSettings()
         {
             // Re-reads the configuration from application properties each time instead of relying
-            // on the field. A missing entry throws here; the constructor's fallback does not cover
-            // this path.
-            _configInfo = System.Windows.Application.Current.Properties[ConfigInfo.AppPropsKey] as ConfigInfo ?? throw new NullReferenceException("指定したキーはプロパティコレクションに存在しませんでした。");
+            // on the field. A missing entry keeps the current field value, such as the
+            // constructor's fallback.
+            _configInfo = System.Windows.Application.Current.Properties[ConfigInfo.AppPropsKey] as ConfigInfo ?? _configInfo;
             // レベルニック設定情報を反映する
             ComPortTextBlock.Text = _configInfo.Levelnic.ComPort.Replace("COM", "");
             // The "COM" prefix is removed because the XAML shows a fixed COM label before this
@@ -1062,6 +1062,7 @@ namespace Talrovel.Measure.Flatness.Views
 
                 LevelnicRadioButton.IsChecked = true;
                 LevelRadioButton.IsChecked = true;
+                LatticeRadioButton.IsChecked = true;
 
                 SplitXTextBox.Text = "";
                 SplitYTextBox.Text = "";
@@ -1082,9 +1083,10 @@ namespace Talrovel.Measure.Flatness.Views
 
                 _userInput = new UserInputModel();
 
-                // Re-enables the controls disabled after a file load; Lite then switches its
-                // template controls off again.
+                // Re-enables the controls disabled after a file load, keeping the value type
+                // locked for Levelnic input; Lite then switches its template controls off again.
                 ControlHelper.SetEnabled(true, InputModePanel, Button_LevelnicSettings, ValueTypePanel, TemplateComboBox, MeasureMethodGrid, Grid_DirectionSettings, SaveTemplateCheckBox);
+                ValueTypePanel.IsEnabled = LevelnicRadioButton.IsChecked != true;
                 if (App.Edition == Edition.Lite)
                 {
                     TemplateComboBox.IsEnabled = false;
