@@ -502,6 +502,7 @@ namespace Talrovel.Measure.Flatness.Views
             }
 
             // external helper grid registration.
+            _allGrids.Clear();
             _allGrids.Add(DataGrid_MeasTableX);
             _allGrids.Add(DataGrid_MeasTableY);
             if (_flInfo.MeasureMethod == MeasureMethod.Diagonal ||
@@ -1670,15 +1671,15 @@ namespace Talrovel.Measure.Flatness.Views
             {
                 if (cellInfo.Column.GetCellContent(cellInfo.Item) is TextBox textBox)
                 {
-                    string currentText = textBox.Text;
-                    int caretIndex = textBox.CaretIndex;
+                    string currentText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
+                    int caretIndex = textBox.SelectionStart;
 
-                    // The check uses the text as it would be with the character inserted at the
-                    // caret. Selected text that the input would replace is not taken into account.
+                    // The check uses the text as it would be with the character in place of the
+                    // selection.
                     string newText = currentText.Insert(caretIndex, e.Text);
 
                     // トグルを考慮した入力値チェック
-                    if (string.IsNullOrEmpty(newText) || newText == "-" || newText == _numberFormat.NumberDecimalSeparator || newText == "-.")
+                    if (string.IsNullOrEmpty(newText) || newText == "-" || newText == _numberFormat.NumberDecimalSeparator || newText == "-" + _numberFormat.NumberDecimalSeparator)
                         return;
 
                     // 先頭の0入力を防止する
@@ -1752,11 +1753,6 @@ namespace Talrovel.Measure.Flatness.Views
 
                 // フォーカスが無い場合は順番に次のセルへ格納して終了
                 if (GetFocusedDataGridCellPosition() is not { } w_pos) { MoveCell(_convertedData.Item1); return; };
-                // ビープ音ありの場合、ビープ音を鳴らす処理
-                if (_configInfo.System.BeepAcquire == true)
-                {
-                    Console.Beep(BeepFrequency_Acquire, BeepDuration_Acquire);
-                }
 
                 if (IsFocusedDataGrid(DataGrid_MeasTableX))
                 {
@@ -1794,7 +1790,8 @@ namespace Talrovel.Measure.Flatness.Views
                 return;
             }
 
-            // Edits still open in a cell are not committed here, unlike Next and Copy.
+            //編集中の未確定セルの編集を確定
+            ControlHelper.CommitEditDataGrids(DataGrid_MeasTableX, DataGrid_MeasTableY, DataGrid_MeasTableD);
             _flInfo.ValueX = ArrayHelper.Convert2DToJaggedSkipNaN(_vmDataGridX.Get2DArray());
             _flInfo.ValueY = ArrayHelper.Convert2DToJaggedSkipNaN(_vmDataGridY.Get2DArray());
             if (_flInfo.MeasureMethod == MeasureMethod.Diagonal ||
