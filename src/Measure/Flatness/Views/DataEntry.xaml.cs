@@ -1170,12 +1170,10 @@ public partial class DataEntry : Page
     {
         // ハイライトの円と線を設置中はTrue
         if (_highlightRemove) {
-            // Removes the previous highlight from the end of the canvas: the dot, and with level
-            // values also the segment added before it.
+            // Removes the previous highlight from the end of the canvas: the dot, and also the
+            // segment added before it.
             ProgressChartCanvas.Children.RemoveAt(ProgressChartCanvas.Children.Count - 1);
-            if (_indexOffset == 1) {
-                ProgressChartCanvas.Children.RemoveAt(ProgressChartCanvas.Children.Count - 1);
-            }
+            ProgressChartCanvas.Children.RemoveAt(ProgressChartCanvas.Children.Count - 1);
         }
 
         var point = new Ellipse
@@ -2463,14 +2461,14 @@ public partial class DataEntry : Page
 
         if (currentCellInfo.Column is DataGridTextColumn &&
             currentCellInfo.Column.GetCellContent(currentCellInfo.Item) is TextBox textBox) {
-            var text = textBox.Text;
-            var index = textBox.CaretIndex;
+            var text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
+            var index = textBox.SelectionStart;
             var newText = text.Insert(index, e.Text);
 
             if (string.IsNullOrEmpty(newText)
                 || newText == "-"
                 || newText == _numberFormat!.NumberDecimalSeparator
-                || newText == "-.") {
+                || newText == "-" + _numberFormat.NumberDecimalSeparator) {
                 return;
             }
 
@@ -2516,9 +2514,18 @@ public partial class DataEntry : Page
     {
         // Only text made entirely of digits may be pasted: "15" passes, "-1.5" is cancelled. Data
         // without a text format is not cancelled here.
-        if (e.DataObject.GetData(DataFormats.Text) is string text && !_regexNumber.IsMatch(text)) {
+        if (e.DataObject.GetData(DataFormats.Text) is string text &&
+            (!_regexNumber.IsMatch(text) || IsPastedValueOutOfRange(text))) {
             e.CancelCommand();
         }
+    }
+
+    private bool IsPastedValueOutOfRange(string text)
+    {
+        var value = double.Parse(text, NumberStyles.Float, _numberFormat);
+        return _userInput!.ValueType == ValueType.Level
+            ? value > 12.0
+            : _userInput.ValueType == ValueType.Displacement && value > 1000.0;
     }
 
     private void OnClickAcquireButton(object sender, RoutedEventArgs e)
