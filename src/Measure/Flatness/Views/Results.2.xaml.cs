@@ -868,18 +868,18 @@ public partial class Results : Page
             }
             else if (RadioButton_MinimumZone.IsChecked == true)
             {
-                SetValueToTable(_dataGridVmA, _results.MinimumZone.DataXY_String);
+                SetValueToTable(_dataGridVmA, CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataXY_String : _results.MinimumZone_CenterZero.DataXY_String);
                 if (_flInfo.MeasureMethod is MeasureMethod.Diagonal or MeasureMethod.LatticeAndDiagonal)
                 {
-                    SetValueToTable(_dataGridVmB, _results.MinimumZone.DataD_String);
+                    SetValueToTable(_dataGridVmB, CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataD_String : _results.MinimumZone_CenterZero.DataD_String);
                 }
             }
             else if (RadioButton_EqualDiagonal.IsChecked == true)
             {
-                SetValueToTable(_dataGridVmA, _results.EqualDiagonal.DataXY_String);
+                SetValueToTable(_dataGridVmA, CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataXY_String : _results.EqualDiagonal_CenterZero.DataXY_String);
                 if (_flInfo.MeasureMethod is MeasureMethod.Diagonal or MeasureMethod.LatticeAndDiagonal)
                 {
-                    SetValueToTable(_dataGridVmB, _results.EqualDiagonal.DataD_String);
+                    SetValueToTable(_dataGridVmB, CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataD_String : _results.EqualDiagonal_CenterZero.DataD_String);
                 }
             }
 
@@ -887,6 +887,9 @@ public partial class Results : Page
             // DataGrid_C only holds raw diagonal readings, so it is hidden whenever results are
             // shown.
             DataGrid_C.Visibility = Visibility.Collapsed;
+            // Row containers are generated now so that the cells can be styled right away.
+            DataGrid_A.UpdateLayout();
+            DataGrid_B.UpdateLayout();
         }
         else
         {
