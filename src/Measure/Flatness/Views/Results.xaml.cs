@@ -389,11 +389,11 @@ namespace Talrovel.Measure.Flatness.Views
             }
             else if (RadioButton_MinimumZone.IsChecked == true)
             {
-                patternXY = SetDecorativePattern(_results.MinimumZone.DataXY_String, ref maxValue, ref minValue);
+                patternXY = SetDecorativePattern(CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataXY_String : _results.MinimumZone_CenterZero.DataXY_String, ref maxValue, ref minValue);
             }
             else if (RadioButton_EqualDiagonal.IsChecked == true)
             {
-                patternXY = SetDecorativePattern(_results.EqualDiagonal.DataXY_String, ref maxValue, ref minValue);
+                patternXY = SetDecorativePattern(CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataXY_String : _results.EqualDiagonal_CenterZero.DataXY_String, ref maxValue, ref minValue);
             }
             // The XY call leaves the extremes it found in maxValue and minValue.
             SetStyleToDataTable(patternXY, DataGrid_A);
@@ -411,11 +411,11 @@ namespace Talrovel.Measure.Flatness.Views
                 }
                 else if (RadioButton_MinimumZone.IsChecked == true)
                 {
-                    patternD = SetDecorativePattern(_results.MinimumZone.DataD_String, ref maxValue, ref minValue);
+                    patternD = SetDecorativePattern(CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataD_String : _results.MinimumZone_CenterZero.DataD_String, ref maxValue, ref minValue);
                 }
                 else if (RadioButton_EqualDiagonal.IsChecked == true)
                 {
-                    patternD = SetDecorativePattern(_results.EqualDiagonal.DataD_String, ref maxValue, ref minValue);
+                    patternD = SetDecorativePattern(CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataD_String : _results.EqualDiagonal_CenterZero.DataD_String, ref maxValue, ref minValue);
                 }
                 SetStyleToDataTable(patternD, DataGrid_B);
             }
@@ -622,7 +622,7 @@ namespace Talrovel.Measure.Flatness.Views
                 measErrorX = isCenterZero ? _results.EqualDiagonal_CenterZero.CenterX_String ?? "" : _results.EqualDiagonal.CenterX_String ?? "";
                 measErrorY = isCenterZero ? _results.EqualDiagonal_CenterZero.CenterY_String ?? "" : _results.EqualDiagonal.CenterY_String ?? "";
                 measErrorD = isCenterZero ? _results.EqualDiagonal_CenterZero.CenterD_String ?? "" : _results.EqualDiagonal.CenterD_String ?? "";
-                if (_results.EqualDiagonal.CenterD_String is not null)
+                if ((isCenterZero ? _results.EqualDiagonal_CenterZero.CenterD_String : _results.EqualDiagonal.CenterD_String) is not null)
                 {
                     TextBlock_MeasureInfo.Text += Environment.NewLine + Environment.NewLine + FindResource("LR_Fl_MeasError");
                     TextBlock_MeasureInfo.Text += $"{Environment.NewLine}{FindResource("LR_Fl_DiagonalIntersection")} = {measErrorD}[um]";
@@ -1073,18 +1073,18 @@ namespace Talrovel.Measure.Flatness.Views
                 }
                 else if (RadioButton_MinimumZone.IsChecked == true)
                 {
-                    SetValueToTable(_dataGridVmA, _results.MinimumZone.DataXY_String);
+                    SetValueToTable(_dataGridVmA, CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataXY_String : _results.MinimumZone_CenterZero.DataXY_String);
                     if (_userInput.MeasureMethod == MeasureMethod.Diagonal || _userInput.MeasureMethod == MeasureMethod.LatticeAndDiagonal)
                     {
-                        SetValueToTable(_dataGridVmB!, _results.MinimumZone.DataD_String);
+                        SetValueToTable(_dataGridVmB!, CheckBox_CenterZero.IsChecked == false ? _results.MinimumZone.DataD_String : _results.MinimumZone_CenterZero.DataD_String);
                     }
                 }
                 else if (RadioButton_EqualDiagonal.IsChecked == true)
                 {
-                    SetValueToTable(_dataGridVmA, _results.EqualDiagonal.DataXY_String);
+                    SetValueToTable(_dataGridVmA, CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataXY_String : _results.EqualDiagonal_CenterZero.DataXY_String);
                     if (_userInput.MeasureMethod == MeasureMethod.Diagonal || _userInput.MeasureMethod == MeasureMethod.LatticeAndDiagonal)
                     {
-                        SetValueToTable(_dataGridVmB!, _results.EqualDiagonal.DataD_String);
+                        SetValueToTable(_dataGridVmB!, CheckBox_CenterZero.IsChecked == false ? _results.EqualDiagonal.DataD_String : _results.EqualDiagonal_CenterZero.DataD_String);
                     }
                 }
 
