@@ -291,14 +291,14 @@ namespace Talrovel.Measure.PitchRoll.Views
                     _userInput.MeasuredData = pitchDg.UserInput.MeasuredData;
                     _userInput.WorkInfo = pitchDg.UserInput.WorkInfo;
 
-                    // After a load the next step is showing results, never starting a new serial
-                    // measurement.
-                    NextStepButton.Content = _nextStepButtonCalculateResult;
-
                     // Setting the controls here raises their Checked and TextChanged handlers,
                     // which validate the values again; a stored feed pitch of 30, for example,
                     // turns the box highlighted and resets FeedPitch to -1.
                     UpdateUiFromModel();
+
+                    // After a load the next step is showing results, never starting a new serial
+                    // measurement.
+                    NextStepButton.Content = _nextStepButtonCalculateResult;
 
                     // Every input control is disabled so the loaded data is only viewed;
                     // ClearData_Click re-enables them.
@@ -648,6 +648,10 @@ namespace Talrovel.Measure.PitchRoll.Views
                 {
                     // ComPortと繋ぐ
                     _commError = !BeginSerialCommunication(_configInfo.Levelnic.AcquisitionTiming);
+                    if (!_commError)
+                    {
+                        NextStepButton.Content = _nextStepButtonCalculateResult;
+                    }
                 }
                 else
                 {
@@ -699,6 +703,8 @@ namespace Talrovel.Measure.PitchRoll.Views
                 LevelRadioButton.IsChecked = true;
                 FeedPitchTextBox.Text = string.Empty;
                 SplitTextBox.Text = string.Empty;
+                RollLengthTextBox.Text = string.Empty;
+                PitchLengthTextBox.Text = string.Empty;
                 _dataGridVm.AllClearCell();
                 ValueDataGrid.DataContext = _dataGridVm;
 
@@ -814,6 +820,7 @@ namespace Talrovel.Measure.PitchRoll.Views
             FeedPitchTextBox.Text = _userInput.FeedPitch.ToString();
             SplitTextBox.Text = _userInput.Split.ToString();
             RollLengthTextBox.Text = _userInput.RollLength.ToString();
+            PitchLengthTextBox.Text = _userInput.PitchLegnth.ToString();
 
             _workInfoVm.WorkName = _userInput.WorkInfo.WorkName;
             _workInfoVm.WorkNumber = _userInput.WorkInfo.WorkNumber;
