@@ -155,7 +155,7 @@ namespace Talrovel.Measure.Straightness.Graphics
             {
                 if (!value)
                     _viewport3D.Children.Remove(_scaleX);
-                else
+                else if (!_viewport3D.Children.Contains(_scaleX))
                     _viewport3D.Children.Add(_scaleX);
 
                 _isVisibleAxisScaleX = value;
@@ -301,8 +301,10 @@ namespace Talrovel.Measure.Straightness.Graphics
             AxisRefZ.Point1 = new Point3D(0, -PitchY, 0);
             AxisRefZ.Point2 = new Point3D(0, -PitchY, maxZ);
 
-            _viewport3D.Children.Add(_scaleX);
-            _viewport3D.Children.Add(_scaleZ);
+            if (!_viewport3D.Children.Contains(_scaleX))
+                _viewport3D.Children.Add(_scaleX);
+            if (!_viewport3D.Children.Contains(_scaleZ))
+                _viewport3D.Children.Add(_scaleZ);
             AxisLineX.Points = _pointsX;
             AxisLineY.Points = _pointsY;
             RefLine.Points = _pointsRef;
@@ -362,14 +364,14 @@ namespace Talrovel.Measure.Straightness.Graphics
 
             // 4点ずつ逆算する
             List<double> rev_tmp = [.. new List<double>()];
-            // Takes groups of four from last to first, reading start, row 2 end, start, row 0 end
-            // in each, so the columns reverse and the row 0 and row 2 heights swap sides;
-            // DrawChart's four points per column keep every group whole.
+            // Takes groups of four from last to first, reading the column's own row 1 height as
+            // start, row 2 end, start, row 0 end in each, so the columns reverse and the row 0 and
+            // row 2 heights swap sides; DrawChart's four points per column keep every group whole.
             for (int i = _pointsY.Count - 1; i >= 0; i -= 4)
             {
-                if (i - 1 >= 0) rev_tmp.Add(z_tmp[i - 1]);
+                if (i - 1 >= 0) rev_tmp.Add(_pointsX[(i - 1) / 2].Z);
                 if (i >= 0) rev_tmp.Add(z_tmp[i]);
-                if (i - 3 >= 0) rev_tmp.Add(z_tmp[i - 3]);
+                if (i - 3 >= 0) rev_tmp.Add(_pointsX[(i - 1) / 2].Z);
                 if (i - 2 >= 0) rev_tmp.Add(z_tmp[i - 2]);
             }
 
