@@ -53,6 +53,17 @@ public class StraightnessTests
         // zero column.
         Assert.Equal(new double[,] { { 0, 0, -1.5, -3 }, { 0, 1, 0.5, 0 }, { 0, 0, -1.5, -3 } }, results.TwoAxisZero);
 
+        // A Y reading of the other sign tilts the other way: rows 0 and 2 trade places.
+        var up = new ResultsModel();
+        var down = new ResultsModel();
+        new Calculation(input, twoAxis: true).TwoAxisCorrection(ref up, input.MeasuredData, [0, 2, 0]);
+        new Calculation(input, twoAxis: true).TwoAxisCorrection(ref down, input.MeasuredData, [0, -2, 0]);
+        for (int i = 0; i < 4; i++)
+        {
+            Assert.Equal(up.TwoAxisZero[0, i], down.TwoAxisZero[2, i], 9);
+            Assert.Equal(up.TwoAxisZero[2, i], down.TwoAxisZero[0, i], 9);
+        }
+
         Assert.Throws<Exception>(() => new Calculation(input, twoAxis: true).TwoAxisCorrection(ref results, [1, 2], [1]));
         Assert.Throws<ArgumentException>(() => new Calculation(new UserInputModel(), twoAxis: true));
     }

@@ -364,8 +364,8 @@ namespace Talrovel.Measure.Straightness.Logics
             for (int i = 0; i < xAxis.GetLength(0); i++)
             {
                 twoAxisDatas[1, i] = xAxis[i];
-                // A positive Y reading splits into +y/2 on row 0 and -y/2 on row 2; a zero or
-                // negative one puts |y|/2 on both rows, so 4 gives 2 and -2 but -4 gives 2 and 2.
+                // A Y reading splits into +y/2 on row 0 and -y/2 on row 2, whatever its sign, so
+                // 4 gives 2 and -2 and -4 gives -2 and 2.
                 if (yAxis[i]>0)
                 {
                     twoAxisDatas[0, i] = yAxis[i] / 2;
@@ -374,8 +374,8 @@ namespace Talrovel.Measure.Straightness.Logics
                 }
                 else
                 {
-                    twoAxisDatas[0, i] = -yAxis[i] / 2;
-                    twoAxisDatas[2, i] = Math.Abs(yAxis[i]) / 2;
+                    twoAxisDatas[0, i] = yAxis[i] / 2;
+                    twoAxisDatas[2, i] = -yAxis[i] / 2;
                 }
             }
 
