@@ -1,6 +1,6 @@
 /*
  * Builds a straightness report as a WPF FixedDocument and prints it through one shared
- * PrintDialog. OpenDialog sets the landscape ticket and lets the user pick a printer on the same
+ * PrintDialog. OpenDialog sets the portrait ticket and lets the user pick a printer on the same
  * dialog that PrintStart later prints through. CreateFixedDocumentAsync stacks each report part as
  * a separate child of one tall grid, in reading order: the logo, a header pairing measurement
  * details with results, a chart captured off-screen into a PNG and reloaded, an optional two-axis
@@ -110,8 +110,8 @@ namespace Talrovel.Measure.Straightness.Outputs
         public bool OpenDialog()
         {
             // Orientation is set on the ticket before the dialog opens, so the dialog shows
-            // landscape as the preset.
-            _printDialog.PrintTicket.PageOrientation = PageOrientation.Landscape;
+            // portrait as the preset.
+            _printDialog.PrintTicket.PageOrientation = PageOrientation.Portrait;
             // A cancelled or closed dialog returns null, which becomes false here.
             return _printDialog.ShowDialog().GetValueOrDefault();
         }
@@ -1059,15 +1059,15 @@ namespace Talrovel.Measure.Straightness.Outputs
                 // element's first layout and drawing, run before the capture.
                 await Task.Delay(delayMs);
 
-                // The element is resized to the scaled size and the bitmap DPI is scaled to match.
+                // The element keeps its display size and the bitmap DPI is scaled up instead.
                 // The pixel count grows by scaleFactor in each direction, while the bitmap still
                 // measures displayWidth by displayHeight units.
                 int width = displayWidth * scaleFactor;
                 int height = displayHeight * scaleFactor;
-                element.Width = width;
-                element.Height = height;
-                element.Measure(new Size(width, height));
-                element.Arrange(new Rect(0, 0, width, height));
+                element.Width = displayWidth;
+                element.Height = displayHeight;
+                element.Measure(new Size(displayWidth, displayHeight));
+                element.Arrange(new Rect(0, 0, displayWidth, displayHeight));
                 element.UpdateLayout();
 
                 var bitmap = new RenderTargetBitmap(width, height, 96 * scaleFactor, 96 * scaleFactor, PixelFormats.Pbgra32);
