@@ -143,10 +143,10 @@ namespace Talrovel.Measure.Straightness.Services
             int newWidth = originalWidth * scaleFactor;
             int newHeight = originalHeight * scaleFactor;
 
-            liveChart.Width = newWidth;
-            liveChart.Height = newHeight;
-            liveChart.Measure(new Size(newWidth, newHeight));
-            liveChart.Arrange(new Rect(0, 0, newWidth, newHeight));
+            liveChart.Width = originalWidth;
+            liveChart.Height = originalHeight;
+            liveChart.Measure(new Size(originalWidth, originalHeight));
+            liveChart.Arrange(new Rect(0, 0, originalWidth, originalHeight));
             liveChart.UpdateLayout();
 
             // Rendering with RenderTargetBitmap.
@@ -420,11 +420,11 @@ namespace Talrovel.Measure.Straightness.Services
             var max = min_max.max;
 
             // Only the larger of |min| and |max| is used, so the axis is always symmetric. For
-            // example, min -12.3 and max 7 give (int)12.3 = 12, which rounds up to 15, so the axis
+            // example, min -12.3 and max 7 give Ceiling(12.3) = 13, which rounds up to 15, so the axis
             // runs -15 to 15.
             if (Math.Abs(min) > Math.Abs(max))
             {
-                int rangeAbsMax = RoundUpToNearest((int)Math.Abs(min), 5); // 5 の倍数に丸め込み
+                int rangeAbsMax = RoundUpToNearest((int)Math.Ceiling(Math.Abs(min)), 5); // 5 の倍数に丸め込み
                 // Sets a floor of ±5, so a nearly flat result (for example, all values within ±3)
                 // still gets a readable -5 to 5 axis.
                 if (rangeAbsMax < 5)
@@ -433,7 +433,7 @@ namespace Talrovel.Measure.Straightness.Services
             }
             else
             {
-                int rangeAbsMax = RoundUpToNearest((int)Math.Abs(max), 5); // 5 の倍数に丸め込み
+                int rangeAbsMax = RoundUpToNearest((int)Math.Ceiling(Math.Abs(max)), 5); // 5 の倍数に丸め込み
                 if (rangeAbsMax < 5)
                     rangeAbsMax = 5;
                 ViewModel.SetYAxisRange((int)-rangeAbsMax, (int)rangeAbsMax); // Range.Min と Range.Max を -rangeAbsMax ～ rangeAbsMax に設定
@@ -569,7 +569,7 @@ namespace Talrovel.Measure.Straightness.Services
             for (int i = 0; i < _results.MinimumZone.GetLength(0); i++)
             {
                 // 1個目の測定点には測定データがない
-                var readData = i > 0 ? $"{_stInfo.MeasuredData[i - 1]}" : "";
+                var readData = i > 0 ? $"{_stInfo.MeasuredData[i - 1]:F2}" : "";
 
                 textBlocks.Add(new TextBlock
                 {
