@@ -52,8 +52,11 @@ namespace Talrovel.Measure.Straightness
             TwoAxisStTest(dataAll);
             // Trial plane fits on the simulated grid; their results are discarded and do not
             // affect the returned model.
-            AdjustBy3Points_WithPerColumnY(dataAll, _stInfo.Pitch, tempForlistY);
-            AdjustBy3Points(dataAll, _stInfo.Pitch, tempForlistY);
+            if (dataAll.GetLength(1) > 1)
+            {
+                AdjustBy3Points_WithPerColumnY(dataAll, _stInfo.Pitch, tempForlistY);
+                AdjustBy3Points(dataAll, _stInfo.Pitch, tempForlistY);
+            }
             // -------- start calculations --------
 
             // 1.Result Model
