@@ -263,8 +263,9 @@ namespace Talrovel.Measure.Straightness.Views
             // 測定値
             if (_stInfo.MeasuredData != null)
             {
-                // Only as many cells as the file holds are written, and the remaining cells keep
-                // their contents.
+                // The grid is cleared first, and then only as many cells as the file holds are
+                // written.
+                _vmDataGridValue.AllClearCell();
                 for (var i = 0; i < _stInfo.MeasuredData.Length; i++)
                 {
                     _vmDataGridValue.SetItemString(0, i, _stInfo.MeasuredData[i].ToString());
@@ -555,17 +556,25 @@ namespace Talrovel.Measure.Straightness.Views
         /// <summary>値をデータグリッドの次のセルに追加してカレントセルを遷移するメソッド</summary>
         private void AddValueToCell(string value)
         {
+            // Once the last cell has been filled, further values are ignored.
+            if (_currentCol >= _vmDataGridValue.ColumnCount)
+            {
+                return;
+            }
+
             // 受信データをデータグリッドの現在位置のセルに格納する
             _vmDataGridValue.SetItemString(0, _currentCol, value);
             DataGrid_Value.Items.Refresh();
 
             // 現在のセルインデックスをインクリメント
             _currentCol++;
+            _hasSteppedBack = false;
 
-            // After the last column the cursor wraps back to the first cell.
+            // After the last column the cursor stays past the end and no further cell is selected.
             if (_currentCol >= _vmDataGridValue.ColumnCount)
             {
-                _currentCol = 0;
+                TextBox_DataCount.Text = _currentCol.ToString();
+                return;
             }
 
             // 現在のセルを指定
@@ -604,8 +613,8 @@ namespace Talrovel.Measure.Straightness.Views
             {
                 if (dataGridCellInfo.Column.GetCellContent(dataGridCellInfo.Item) is TextBox tb)
                 {
-                    var originalText = tb.Text;
-                    var caretIndex = tb.CaretIndex;
+                    var originalText = tb.Text.Remove(tb.SelectionStart, tb.SelectionLength);
+                    var caretIndex = tb.SelectionStart;
                     // The check uses the text as it would look after this keystroke, inserted at
                     // the caret.
                     var newText = originalText.Insert(caretIndex, e.Text);
@@ -614,7 +623,7 @@ namespace Talrovel.Measure.Straightness.Views
                     if (string.IsNullOrEmpty(newText) ||
                         newText == "-" ||
                         newText == _numberFormat.NumberDecimalSeparator ||
-                        newText == "-.")
+                        newText == "-" + _numberFormat.NumberDecimalSeparator)
                     {
                         return;
                     }
@@ -828,6 +837,7 @@ namespace Talrovel.Measure.Straightness.Views
                     // choice disabled.
                     RadioButton_LevelValue.IsChecked = true;
                     RadioButton_LevelValue.IsEnabled = false;
+                    _stInfo.ValueType = Enums.ValueType.Level;
                     RadioButton_DisplacementValue.IsEnabled = false;
                     StackPanel_Data.IsEnabled = false;
                     _stInfo.InputMode = InputMode.Levelnic;
@@ -1033,6 +1043,8 @@ namespace Talrovel.Measure.Straightness.Views
                 TextBox_WorkNumber.Text = "";
                 TextBox_Measurer.Text = "";
                 _stInfo = new StInfo();
+                _currentCol = 0;
+                _hasSteppedBack = false;
                 ControlHelper.SetEnabled(true,
                                          StackPanel_InputMode,
                                          Button_LevelnicSettings,
