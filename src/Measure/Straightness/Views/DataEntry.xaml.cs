@@ -680,6 +680,7 @@ public partial class DataEntry : Page
                     // Port name and baud rate come from the current Levelnic settings. If
                     // construction throws, the error is logged, _commError is set, an error box is
                     // shown and the handler returns before any handler is attached.
+                    ReleaseCommunication();
                     _comm = new SerialPortStreamCommunication(new PortInfo
                     {
                         PortName = _configInfo.Levelnic.ComPort,
@@ -830,7 +831,8 @@ public partial class DataEntry : Page
                     try
                     {
                         // Opens the port after the handlers are attached, so no message arrives
-                        // unhandled. An open failure is logged and then rethrown to the caller.
+                        // unhandled. An open failure is logged, the link is closed and an error
+                        // box is shown.
                         _comm.PortOpen();
                     }
                     catch (Exception error)
@@ -839,7 +841,14 @@ public partial class DataEntry : Page
                             "Straightness wired measurement port open failed. Port={PortName}, Error={ErrorMessage}",
                             _configInfo.Levelnic.ComPort,
                             error.Message);
-                        throw;
+                        ReleaseCommunication();
+                        new CustomMessageBox(
+                            (string)FindResource("LR_Err200"),
+                            (string)FindResource("LR_ErrCat200"),
+                            CustomMessageBoxIcon.Error,
+                            CustomMessageBoxButton.OK)
+                            .ShowDialog();
+                        return;
                     }
                 }
 
@@ -1135,15 +1144,15 @@ public partial class DataEntry : Page
             if (cell.Column.GetCellContent(cell.Item) is TextBox textBox)
             {
                 // Get the entered string
-                var text = textBox.Text;
-                int caretIndex = textBox.CaretIndex;
+                var text = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength);
+                int caretIndex = textBox.SelectionStart;
                 // The candidate text is the cell's current text with the input inserted at the
                 // caret. The checks below run on that candidate.
                 string displayAfter = text.Insert(caretIndex, e.Text);
                 // Exclude when the input string is empty
-                if (string.IsNullOrEmpty(displayAfter) || displayAfter == "-" || displayAfter == _numberFormat.NumberDecimalSeparator || displayAfter == "-.")
+                if (string.IsNullOrEmpty(displayAfter) || displayAfter == "-" || displayAfter == _numberFormat.NumberDecimalSeparator || displayAfter == "-" + _numberFormat.NumberDecimalSeparator)
                 {
-                    // Partial entries such as "", "-", the separator alone or "-." cannot parse
+                    // Partial entries such as "", "-", the separator alone or minus and separator cannot parse
                     // yet but are allowed, so the user can go on typing.
                     return;
                 }
