@@ -111,6 +111,8 @@ public partial class Results : Page
             (results.SideZero, _colorSideZero)
         );
         _lineChartViewModel.GridLineColor = _colorGridLine;
+        _lineChartViewModel.ReferenceLineColor = _colorReferenceLine;
+        _lineChartViewModel.SetZeroLineColor(_colorReferenceLine);
 
         // 自動でスケール調整
         (double minA, double maxA) = FindMinMax(results.SideZero);
@@ -291,7 +293,7 @@ public partial class Results : Page
 
                     GenerateColumns(DataGrid_Result, _vmDataGridResult.Items[0].Cells.Count);
                     SetValueToTable(_vmDataGridResult, ArrayHelper.CombineTo2D(ArrayHelper.Direction.Row,
-                        _results.TotalHeight.Select(v => v.ToString("F2")).ToArray(),
+                        _results.TotalHeight.Select(v => _stInfo.ValueType == Enums.ValueType.Displacement ? "***" : v.ToString("F2")).ToArray(),
                         _results.SideZero.Select(v => v.ToString("F2")).ToArray(),
                         _results.MinimumZone.Select(v => v.ToString("F2")).ToArray()
                     ));
@@ -501,6 +503,11 @@ public partial class Results : Page
 
                 break;
         }
+
+        if ((checkBox.Name == "CheckBox_SideZeroGraph" || checkBox.Name == "CheckBox_StraightnessGraph") && RadioButton_RtoL.IsChecked == true)
+        {
+            OnCheckedGraphDirectionButton(RadioButton_RtoL, e);
+        }
     }
 
     private void OnClickSwitchDataButton(object sender, RoutedEventArgs e)
@@ -604,6 +611,8 @@ public partial class Results : Page
 
         _lineChartViewModel.SetZeroLineColor(_colorReferenceLine);
         Border_Chart.Background = _colorBackground;
+        Line_SeriesSideZero.Stroke = new SolidColorBrush(Color.FromRgb(_colorSideZero.Red, _colorSideZero.Green, _colorSideZero.Blue));
+        Line_SeriesStraightness.Stroke = new SolidColorBrush(Color.FromRgb(_colorStraightness.Red, _colorStraightness.Green, _colorStraightness.Blue));
     }
 
     /// <summary>
