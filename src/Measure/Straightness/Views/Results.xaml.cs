@@ -540,11 +540,10 @@ namespace Talrovel.Measure.Straightness.Views
                         _sideZeroChart = true;
                         StackPanel_SeriesSideZero.Visibility = Visibility.Visible;
                         // Enabling one series rebuilds both, and the other series is kept only if
-                        // its flag is set. The arrays are passed in stored order even when R → L
-                        // is checked.
+                        // its flag is set. The arrays follow the selected direction.
                         _lineChartViewModel.SetSeries(
-                        (_straightnessChart ? _results.MinimumZone : null, _colorStraightness),
-                            (_results.SideZero, _colorSideZero)
+                        (_straightnessChart ? OrderByDirection(_results.MinimumZone) : null, _colorStraightness),
+                            (OrderByDirection(_results.SideZero), _colorSideZero)
                         );
                     }
                     else if (cb.IsChecked == false)
@@ -552,7 +551,7 @@ namespace Talrovel.Measure.Straightness.Views
                         _sideZeroChart = false;
                         StackPanel_SeriesSideZero.Visibility = Visibility.Collapsed;
                         _lineChartViewModel.SetSeries(
-                            (_straightnessChart ? _results.MinimumZone : null, _colorStraightness),
+                            (_straightnessChart ? OrderByDirection(_results.MinimumZone) : null, _colorStraightness),
                             (null, _colorSideZero)
                         );
                     }
@@ -563,8 +562,8 @@ namespace Talrovel.Measure.Straightness.Views
                         _straightnessChart = true;
                         StackPanel_SeriesStraightness.Visibility = Visibility.Visible;
                         _lineChartViewModel.SetSeries(
-                            (_results.MinimumZone, _colorStraightness),
-                            (_sideZeroChart ? _results.SideZero : null, _colorSideZero)
+                            (OrderByDirection(_results.MinimumZone), _colorStraightness),
+                            (_sideZeroChart ? OrderByDirection(_results.SideZero) : null, _colorSideZero)
                         );
                     }
                     else if (cb.IsChecked == false)
@@ -573,7 +572,7 @@ namespace Talrovel.Measure.Straightness.Views
                         StackPanel_SeriesStraightness.Visibility = Visibility.Collapsed;
                         _lineChartViewModel.SetSeries(
                             (null, _colorStraightness),
-                            (_sideZeroChart ? _results.SideZero : null, _colorSideZero)
+                            (_sideZeroChart ? OrderByDirection(_results.SideZero) : null, _colorSideZero)
                         );
                     }
                     break;
@@ -599,6 +598,12 @@ namespace Talrovel.Measure.Straightness.Views
                     }
                     break;
             }
+        }
+
+
+        private double[] OrderByDirection(double[] values)
+        {
+            return RadioButton_RtoL.IsChecked.GetValueOrDefault() ? values.Reverse().ToArray() : values;
         }
 
 
