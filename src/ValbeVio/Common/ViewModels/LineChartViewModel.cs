@@ -174,7 +174,7 @@ namespace ValbeVio.Common.ViewModels
 
         public SolidColorPaint CreateYAxisSeparatorsPaint()
         {
-            using SolidColorPaint paint = new()
+            SolidColorPaint paint = new()
             {
                 Color = GridLineColor,
                 StrokeThickness = 1,
