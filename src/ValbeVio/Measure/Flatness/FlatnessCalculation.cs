@@ -225,7 +225,7 @@ public class FlatnessCalculation {
     double[,] xData = resultsModel.BaseDataX;
     double[,] yData = resultsModel.BaseDataY;
     double[,] dData = resultsModel.BaseDataD;
-    double[] arr = new double[21];
+    double[] arr = new double[MaxSplit + 1];
     double min;
     double offsetValue;
     double maxValue;
@@ -334,7 +334,7 @@ public class FlatnessCalculation {
           min = (resultsModel.ThreePointZero.DataD[1, (int)Truncate((double)SplitD / 2)] +
                  resultsModel.ThreePointZero.DataD[1, (int)Truncate((double)SplitD / 2) + 1]) / 2;
           offsetValue = ((resultsModel.ThreePointZero.DataD[0, (int)Truncate((double)SplitD / 2)] +
-                         resultsModel.ThreePointZero.DataD[0, (int)Truncate((double)SplitD / 2) + 1]) / 2 - min) / (SplitD / 2);
+                         resultsModel.ThreePointZero.DataD[0, (int)Truncate((double)SplitD / 2) + 1]) / 2 - min) / (SplitD / 2d);
         }
 
         for (int id = 0; id <= SplitD; id++) {
@@ -436,9 +436,9 @@ public class FlatnessCalculation {
     double restoreYValue = 0;
     double[,] arr;
     double[,] arr2;
-    int[] pointType = new int[442];
-    int[] pointX = new int[442];
-    int[] pointY = new int[442];
+    int[] pointType = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
+    int[] pointX = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
+    int[] pointY = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];
     int rssCnt = 0;
     double max;
     double min;
@@ -1378,13 +1378,13 @@ public class FlatnessCalculation {
         double currentValue = doubleArray[i, j];
         if (!double.IsNaN(currentValue)) {
           if (!double.IsNaN(minValue)) {
-            actualMinValue = Min(minValue, currentValue);
+            actualMinValue = Min(actualMinValue, Min(minValue, currentValue));
           } else {
             actualMinValue = Min(actualMinValue, currentValue);
           }
 
           if (!double.IsNaN(maxValue)) {
-            actualMaxValue = Max(maxValue, currentValue);
+            actualMaxValue = Max(actualMaxValue, Max(maxValue, currentValue));
           } else {
             actualMaxValue = Max(actualMaxValue, currentValue);
           }
