@@ -116,6 +116,12 @@ public partial class PageContainer : Page
         // シングルトンインスタンスを登録
         _current = this;
 
+        // カーテンのフェードアウト完了時に非表示にする
+        _fadeOutAnimation.Completed += (_, _) =>
+        {
+            Border_Curtain.Visibility = Visibility.Hidden;
+        };
+
         // アプリケーション設定を取得
         try
         {
@@ -215,6 +221,7 @@ public partial class PageContainer : Page
     //  ヘッダーコンテンツをクリアする
     public void ResetHeaderContents()
     {
+        Grid_Breadcrumbs.Children.Clear();
         Grid_Breadcrumbs.ColumnDefinitions.Clear();
     }
 
@@ -368,6 +375,19 @@ public partial class PageContainer : Page
     //  Measurement Select へ戻る
     private void OnClickSwitchMeasure(object sender ,RoutedEventArgs e)
     {
+        if (canPageSwitch == false)
+        {
+            // 変更が保存されていない場合、ページを遷移してよいか確認する
+            var confirm = new CustomMessageBox(
+                (string)FindResource("LR_Msg006"), (string)FindResource("LR_MsgCat000"),
+                CustomMessageBoxIcon.Question, CustomMessageBoxButton.OKCancel);
+            confirm.ShowDialog();
+            if (confirm.Result == CustomMessageBoxResult.Cancel)
+            {
+                return;
+            }
+            canPageSwitch = true;
+        }
         // パンくずリストを削除する
         ResetHeaderContents();
 
@@ -389,12 +409,7 @@ public partial class PageContainer : Page
 
         // カーテンのExisted
         if(_isSidebarOpen) {
-            // A new handler is added on every close and none are removed, so each completion runs
-            // all the handlers added so far.
-            _fadeOutAnimation.Completed += (_, _) =>
-            {
-                Border_Curtain.Visibility = Visibility.Hidden;
-            };
+            // The Completed handler is registered once in the constructor.
             Border_Curtain.BeginAnimation(OpacityProperty, _fadeOutAnimation);
         }
         else
@@ -482,11 +497,13 @@ public partial class PageContainer : Page
             canPageSwitch = true;
         }
 
+        ResetHeaderContents();
+
         switch (button.Name)
         {
             case "Button_Straightness":
-                // The breadcrumbs are not reset before this call, so the new function's columns
-                // are added after any already present.
+                // The breadcrumbs are reset before this call, so the new function's columns
+                // replace any already present.
                 SetHeaderContents(functionName);
                 Frame_Main.Navigate(new DataEntry());
                 break;
