@@ -88,6 +88,7 @@ public partial class PageContainer : Page
 
         InitializeComponent();
         _current = this;
+        _fadeOutAnimation.Completed += (_, __) => Border_Curtain.Visibility = Visibility.Collapsed;
 
         _configInfo =
             App.Current.Properties[ConfigInfo.AppPropsKey] as ConfigInfo
@@ -490,6 +491,22 @@ public partial class PageContainer : Page
     /// <param name="e">Event arguments.</param>
     private async void OnClickSwitchMeasure(object sender, RoutedEventArgs e)
     {
+        if (!canPageSwitch)
+        {
+            var messagebox = new CustomMessageBox(
+                (string)FindResource("LR_Msg006"), // It seems that there is unsaved data. <br /> Do you want to switch display?
+                (string)FindResource("LR_MsgCat000"), // Confirmation
+                CustomMessageBoxIcon.Question,
+                CustomMessageBoxButton.OKCancel
+            );
+            messagebox.ShowDialog();
+            if (messagebox.Result == CustomMessageBoxResult.Cancel)
+            {
+                return;
+            }
+            canPageSwitch = true;
+        }
+
         if (Frame_Main.Content is Page currentPage)
         {
             await PageTransition.FadeOutAsync(currentPage);
@@ -510,7 +527,6 @@ public partial class PageContainer : Page
         // Curtain
         if (_isSidebarOpen)
         {
-            _fadeOutAnimation.Completed += (_, __) => Border_Curtain.Visibility = Visibility.Collapsed;
             Border_Curtain.BeginAnimation(OpacityProperty, _fadeOutAnimation);
         }
         else
@@ -593,16 +609,19 @@ public partial class PageContainer : Page
                 break;
 
             case "Straightness":
+                ResetHeaderContents();
                 SetHeaderContents((string)button.Tag);
                 await NavigateMainAsync(new Measure.Straightness.Views.DataEntry());
                 break;
 
             case "Flatness":
+                ResetHeaderContents();
                 SetHeaderContents((string)button.Tag);
                 await NavigateMainAsync(new Measure.Flatness.Views.ConditionsEntry());
                 break;
 
             case "PitchRoll":
+                ResetHeaderContents();
                 SetHeaderContents((string)button.Tag);
                 await NavigateMainAsync(new Measure.PitchRoll.Views.DataEntry());
                 break;
