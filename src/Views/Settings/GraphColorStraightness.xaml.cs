@@ -107,6 +107,9 @@ public partial class GraphColorStraightness : Page
             (_sideZero, SKColor.Parse(_stGraph.SideZero))
         ]);
         _lineChartViewModel.GridLineColor = SKColor.Parse(_stGraph.GridLine);
+        _lineChartViewModel.ReferenceLineColor = SKColor.Parse(_stGraph.ReferenceLine);
+        _lineChartViewModel.SetZeroLineColor(_lineChartViewModel.ReferenceLineColor);
+        Border_CanvasWrapper.Background = _stGraph.Background.GetBrushFromHex();
         _lineChartViewModel.SetYAxisName("");
         _lineChartViewModel.SetYAxisRange(-5, 5);
         CartesianChart_St.DataContext = _lineChartViewModel;
