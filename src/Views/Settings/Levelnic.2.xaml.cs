@@ -84,6 +84,15 @@ public partial class Levelnic : Page
             }
         }
 
+        // リベラ説明とボーレートの有効状態を復元
+        TextBlock_AdviceLevelnic.Text = ComboBox_Levelnic.SelectedIndex is 9 or 10
+                                        ? (string)FindResource("LR_Sys_TwoAxisModel")
+                                        : "";
+        ComboBox_BaudRate.IsEnabled = ComboBox_Levelnic.SelectedIndex is 11;
+
+        // ボーレートを復元
+        ComboBox_BaudRate.SelectedItem = _levelnic.BaudRate;
+
         // 最後に使用したCOMポートを復元
         if (_levelnic.ComPort != string.Empty)
         {
@@ -216,11 +225,14 @@ public partial class Levelnic : Page
                 // ItemsSource must be cleared before Items.Clear, because WPF forbids editing
                 // Items while ItemsSource is set; the restored ComboBoxItem is then swapped for
                 // plain strings.
+                var savedPort = _levelnic.ComPort;
                 ComboBox_ComPort.ItemsSource = null;
                 ComboBox_ComPort.Items.Clear();
                 // When no ports are found, the list is left untouched and still shows the saved
                 // port.
                 ComboBox_ComPort.ItemsSource = sortedPorts;
+                ComboBox_ComPort.SelectedItem = savedPort;
+                _levelnic.ComPort = savedPort;
             }
         }
         catch (Exception ex)
