@@ -67,6 +67,21 @@ namespace Talrovel.Views.Settings
                 }
             }), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
+            var shapeTag = _ciPitchRoll.MachineShape switch
+            {
+                1 => "Vertical",
+                2 => "Horizontal",
+                _ => null,
+            };
+            foreach (var item in MachineShapeComboBox.Items)
+            {
+                if (shapeTag != null && item is ComboBoxItem shapeItem && shapeItem.Tag as string == shapeTag)
+                {
+                    MachineShapeComboBox.SelectedItem = shapeItem;
+                    break;
+                }
+            }
+
             // Set synchronously, before the queued fade runs, so from here on selection changes
             // are stored.
             _pageLoaded = true;
