@@ -176,6 +176,9 @@ public partial class SettingsContainer
         {
             e.Cancel = true;
             _isClosing = true;
+            // Re-reads the file so that edits not written by the save button are discarded,
+            // whichever way the dialog is closed.
+            Application.Current.Properties[ConfigInfo.AppPropsKey] = new ConfigInfoManager(true, true).AppConfig;
             // DialogResult is captured here and reassigned after the animation, so the value
             // requested at the first close is the one returned.
             _dialogResult = DialogResult;
