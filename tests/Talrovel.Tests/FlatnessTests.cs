@@ -8,10 +8,10 @@ namespace Talrovel.Tests;
 public class FlatnessTests
 {
     // A 2 x 2 grid at 100 mm pitch, calculated as DataEntry's next-page button does.
-    private static ResultsModel Calculate(MeasureMethod method, double[,] x, double[,] y, double[,]? d = null, ValueType valueType = ValueType.Level)
+    private static ResultsModel Calculate(MeasureMethod method, double[,] x, double[,] y, double[,]? d = null, ValueType valueType = ValueType.Level, int split = 2)
     {
         var input = new UserInputModel { MeasureMethod = method, ValueType = valueType };
-        input.DirectionInfoX.Split = input.DirectionInfoY.Split = input.DirectionInfoD.Split = 2;
+        input.DirectionInfoX.Split = input.DirectionInfoY.Split = input.DirectionInfoD.Split = split;
         input.DirectionInfoX.Pitch = input.DirectionInfoY.Pitch = 100;
         var calculation = new Calculation(input, out var results);
         results.BaseDataX = x;
@@ -39,6 +39,14 @@ public class FlatnessTests
             new double[,] { { 0, 0 }, { 0, 0 } });
         Assert.Equal(1, bump.ThreePointZero.DataXY[1, 1], 6);
         Assert.Equal(1, bump.MinimumZone.Flatness, 6);
+    }
+
+    [Fact]
+    public void AFlatPlateOnALargeGridHasNoFlatness()
+    {
+        // All 22 x 22 points touch the zone, more than a 21 x 21 grid holds.
+        var flat = Calculate(MeasureMethod.Lattice, new double[22, 21], new double[21, 22], split: 21);
+        Assert.Equal(0, flat.MinimumZone.Flatness, 6);
     }
 
     [Fact]

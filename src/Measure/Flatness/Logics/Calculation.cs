@@ -660,7 +660,7 @@ namespace Talrovel.Measure.Flatness.Logics
                         // For an odd SplitD, no point lies at the crossing, so the two middle
                         // points of each diagonal are averaged before the gap is taken.
                         ave = (resultsModel.ThreePointZero.DataD[1, (int)Math.Truncate((double)SplitD / 2)] + resultsModel.ThreePointZero.DataD[1, (int)Math.Truncate((double)SplitD / 2) + 1]) / 2;
-                        holding = ((resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)SplitD / 2)] + resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)SplitD / 2) + 1]) / 2 - ave) / (SplitD / 2);
+                        holding = ((resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)SplitD / 2)] + resultsModel.ThreePointZero.DataD[0, (int)Math.Truncate((double)SplitD / 2) + 1]) / 2 - ave) / ((double)SplitD / 2);
                     }
                     // The loop starts at nD=0, where holding*0 keeps the start at 0.
                     for (int nD = 0; nD <= SplitD; nD++)
@@ -827,9 +827,9 @@ namespace Talrovel.Measure.Flatness.Logics
             double[,] pDDDdZ = new double[2, MaxSplit + 1];
             // Touching points are stored from index 1 upward, because the counter is incremented
             // before each store, so index 0 is not used.
-            int[] iPNZ = new int[442];  // はみ出し点の種類（±1：縦横、±2：対角線）
-            int[] iPXZ = new int[442];  // はみ出し点のX位置（対角線の場合は対角線の番号）
-            int[] iPYZ = new int[442];  // はみ出し点のY位置（対角線の場合は分割位置）
+            int[] iPNZ = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];  // はみ出し点の種類（±1：縦横、±2：対角線）
+            int[] iPXZ = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];  // はみ出し点のX位置（対角線の場合は対角線の番号）
+            int[] iPYZ = new int[(MaxSplit + 1) * (MaxSplit + 1) + 1];  // はみ出し点のY位置（対角線の場合は分割位置）
             int iPCount;
             bool bRotated;
             // bFlagEnd ends the pass loop and bRestart ends the current attempt. bRestarted
