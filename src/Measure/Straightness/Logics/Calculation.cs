@@ -366,17 +366,8 @@ namespace Talrovel.Measure.Straightness.Logics
                 twoAxisDatas[1, i] = xAxis[i];
                 // A Y reading splits into +y/2 on row 0 and -y/2 on row 2, whatever its sign, so
                 // 4 gives 2 and -2 and -4 gives -2 and 2.
-                if (yAxis[i]>0)
-                {
-                    twoAxisDatas[0, i] = yAxis[i] / 2;
-                    twoAxisDatas[2, i] = -yAxis[i] / 2;
-
-                }
-                else
-                {
-                    twoAxisDatas[0, i] = yAxis[i] / 2;
-                    twoAxisDatas[2, i] = -yAxis[i] / 2;
-                }
+                twoAxisDatas[0, i] = yAxis[i] / 2;
+                twoAxisDatas[2, i] = -yAxis[i] / 2;
             }
 
             // 平面補正
