@@ -254,6 +254,30 @@ public partial class PageContainer : Page
     }
 
     /// <summary>
+    /// Asks before a page with unsaved data is left; false when the user cancels.
+    /// </summary>
+    private bool ConfirmPageSwitch()
+    {
+        if (!canPageSwitch)
+        {
+            var messagebox = new CustomMessageBox(
+                (string)FindResource("LR_Msg006"), // It seems that there is unsaved data. <br /> Do you want to switch display?
+                (string)FindResource("LR_MsgCat000"), // Confirmation
+                CustomMessageBoxIcon.Question,
+                CustomMessageBoxButton.OKCancel
+            );
+            messagebox.ShowDialog();
+            if (messagebox.Result == CustomMessageBoxResult.Cancel)
+            {
+                return false;
+            }
+            canPageSwitch = true;
+        }
+
+        return true;
+    }
+
+    /// <summary>
     /// Navigates Frame_Main, fading out the current page before switching.
     /// </summary>
     /// <param name="nextPage">The destination page.</param>
@@ -491,20 +515,9 @@ public partial class PageContainer : Page
     /// <param name="e">Event arguments.</param>
     private async void OnClickSwitchMeasure(object sender, RoutedEventArgs e)
     {
-        if (!canPageSwitch)
+        if (!ConfirmPageSwitch())
         {
-            var messagebox = new CustomMessageBox(
-                (string)FindResource("LR_Msg006"), // It seems that there is unsaved data. <br /> Do you want to switch display?
-                (string)FindResource("LR_MsgCat000"), // Confirmation
-                CustomMessageBoxIcon.Question,
-                CustomMessageBoxButton.OKCancel
-            );
-            messagebox.ShowDialog();
-            if (messagebox.Result == CustomMessageBoxResult.Cancel)
-            {
-                return;
-            }
-            canPageSwitch = true;
+            return;
         }
 
         if (Frame_Main.Content is Page currentPage)
@@ -585,20 +598,9 @@ public partial class PageContainer : Page
             await Task.Delay((int)(SidebarAnimationSpeed + 100));
         }
 
-        if (!canPageSwitch)
+        if (!ConfirmPageSwitch())
         {
-            var messagebox = new CustomMessageBox(
-                (string)FindResource("LR_Msg006"), // It seems that there is unsaved data. <br /> Do you want to switch display?
-                (string)FindResource("LR_MsgCat000"), // Confirmation
-                CustomMessageBoxIcon.Question,
-                CustomMessageBoxButton.OKCancel
-            );
-            messagebox.ShowDialog();
-            if (messagebox.Result == CustomMessageBoxResult.Cancel)
-            {
-                return;
-            }
-            canPageSwitch = true;
+            return;
         }
 
         switch (button.Tag as string)

@@ -842,12 +842,7 @@ public partial class DataEntry : Page
                             _configInfo.Levelnic.ComPort,
                             error.Message);
                         ReleaseCommunication();
-                        new CustomMessageBox(
-                            (string)FindResource("LR_Err200"),
-                            (string)FindResource("LR_ErrCat200"),
-                            CustomMessageBoxIcon.Error,
-                            CustomMessageBoxButton.OK)
-                            .ShowDialog();
+                        CustomMessageBox.ShowMessage((string)FindResource("LR_Err200"), (string)FindResource("LR_ErrCat200"), CustomMessageBoxIcon.Error);
                         return;
                     }
                 }
