@@ -388,6 +388,8 @@ namespace Talrovel.Measure.Flatness.Views
                     w_cmb.ShowDialog();
                     return;
                 }
+                // The configured level name, with '-' read as '_', picks how its readings convert.
+                Enum.TryParse(_configInfo.Levelnic.YourLevelnic.Replace('-', '_'), out _levelnicFamily);
 
                 // Timing 1 writes each valid reading straight into the focused cell and moves on.
                 // Any other timing only shows the reading in the text box and waits for the

@@ -68,7 +68,7 @@ namespace Talrovel.Measure.Straightness.Views
         private SerialCommunication? _comm;
         private bool _commError = false;
         private (string, bool) _convertedData;
-        private readonly LevelnicFamily _levelnicFamily;
+        private LevelnicFamily _levelnicFamily;
         private int _currentIndex = 0;
         private int _currentCol = 0;
 
@@ -326,6 +326,8 @@ namespace Talrovel.Measure.Straightness.Views
                         PortName = _configInfo.Levelnic.ComPort,
                         BaudRate = _configInfo.Levelnic.BaudRate
                     };
+                    // The configured level name, with '-' read as '_', picks how its readings convert.
+                    Enum.TryParse(_configInfo.Levelnic.YourLevelnic.Replace('-', '_'), out _levelnicFamily);
                     try
                     {
                         _comm = new(portInfo);
