@@ -164,6 +164,15 @@ namespace Talrovel.Measure.Straightness.Views
             // The cell order is built after the grid is registered. It lists every row of one grid
             // before the next grid, and the columns within each row.
             BuildCellOrder();
+
+            // A measurement under way gets its port back when the page is shown again.
+            if (_stInfo.InputMode == InputMode.Levelnic) _comm?.PortOpen();
+        }
+
+        /// <summary>Closes the port while the page is away, as after navigating to the results.</summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            _comm?.PortClose();
         }
 
         /// <summary>Gridの列自動生成</summary>
@@ -328,6 +337,8 @@ namespace Talrovel.Measure.Straightness.Views
                     };
                     // The configured level name, with '-' read as '_', picks how its readings convert.
                     Enum.TryParse(_configInfo.Levelnic.YourLevelnic.Replace('-', '_'), out _levelnicFamily);
+                    // A link left from an earlier start is released, so the port can open again.
+                    _comm?.Dispose();
                     try
                     {
                         _comm = new(portInfo);
