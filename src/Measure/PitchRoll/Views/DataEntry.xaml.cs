@@ -296,6 +296,16 @@ namespace Talrovel.Measure.PitchRoll.Views
                     // turns the box highlighted and resets FeedPitch to -1.
                     UpdateUiFromModel();
 
+                    // The loaded readings fill the grid that the split has just sized, so the next
+                    // step and saving read them back from it.
+                    for (int i = 0; i < Math.Min(_dataGridVm.RowCount, _userInput.MeasuredData.GetLength(0)); i++)
+                    {
+                        for (int j = 0; j < Math.Min(_dataGridVm.ColumnCount, _userInput.MeasuredData.GetLength(1)); j++)
+                        {
+                            _dataGridVm.SetItemString(i, j, _userInput.MeasuredData[i, j].ToString());
+                        }
+                    }
+
                     // After a load the next step is showing results, never starting a new serial
                     // measurement.
                     NextStepButton.Content = _nextStepButtonCalculateResult;
@@ -607,8 +617,8 @@ namespace Talrovel.Measure.PitchRoll.Views
             {
                 string filePath = saveFileDialog.FileName;
 
-                // データ取得と処理
-                _userInput.MeasuredData = _dataGridVm.Get2DArray();
+                // データ取得と処理: an empty cell is reported instead of failing to parse.
+                if (!SetMeasuredData()) return;
 
                 // 保存処理
                 MeasureDataManager pitchRollDataManager = new(MeasureDataManager.Measurement.PitchRoll)
@@ -635,8 +645,7 @@ namespace Talrovel.Measure.PitchRoll.Views
             }
 
             // キー入力の場合 または Levelnic経由での算出結果表示指示の場合は これまでの測定値に対する次ステップに進むので、測定値を取得する
-            // A loaded file's data is kept: the grid does not show it.
-            if (!_viewMode && (_userInput.InputMode == InputMode.Key || _userInput.InputMode == InputMode.Levelnic && (string)NextStepButton.Content == _nextStepButtonCalculateResult))
+            if (_userInput.InputMode == InputMode.Key || _userInput.InputMode == InputMode.Levelnic && (string)NextStepButton.Content == _nextStepButtonCalculateResult)
             {
                 // A gap between entered values stops the step here with an error message.
                 if (!SetMeasuredData()) return;
