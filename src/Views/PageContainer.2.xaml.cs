@@ -375,18 +375,9 @@ public partial class PageContainer : Page
     //  Measurement Select へ戻る
     private void OnClickSwitchMeasure(object sender ,RoutedEventArgs e)
     {
-        if (canPageSwitch == false)
+        if (!ConfirmPageSwitch())
         {
-            // 変更が保存されていない場合、ページを遷移してよいか確認する
-            var confirm = new CustomMessageBox(
-                (string)FindResource("LR_Msg006"), (string)FindResource("LR_MsgCat000"),
-                CustomMessageBoxIcon.Question, CustomMessageBoxButton.OKCancel);
-            confirm.ShowDialog();
-            if (confirm.Result == CustomMessageBoxResult.Cancel)
-            {
-                return;
-            }
-            canPageSwitch = true;
+            return;
         }
         // パンくずリストを削除する
         ResetHeaderContents();
@@ -463,6 +454,27 @@ public partial class PageContainer : Page
     //  サイドバーのボタン
     //=================================================================================================================
 
+    // 変更が保存されていない場合、ページを遷移してよいか確認する。遷移してよければtrue
+    private bool ConfirmPageSwitch()
+    {
+        if (canPageSwitch == false)
+        {
+            var confirm = new CustomMessageBox(
+                (string)FindResource("LR_Msg006"), (string)FindResource("LR_MsgCat000"),
+                CustomMessageBoxIcon.Question, CustomMessageBoxButton.OKCancel);
+            confirm.ShowDialog();
+            if(confirm.Result == CustomMessageBoxResult.Cancel)
+            {
+                return false;
+            }
+
+            // Once the user agrees to leave, the unsaved-work flag is cleared so the next switch
+            // does not ask again.
+            canPageSwitch = true;
+        }
+        return true;
+    }
+
     // 機能切り替えボタン
     private async void OnClickContentsSwitchButton(object sender, RoutedEventArgs e)
     {
@@ -480,21 +492,9 @@ public partial class PageContainer : Page
             await Task.Delay(350);
         }
 
-        if (canPageSwitch == false)
+        if (!ConfirmPageSwitch())
         {
-            // 変更が保存されていない場合、ページを遷移してよいか確認する
-            var confirm = new CustomMessageBox(
-                (string)FindResource("LR_Msg006"), (string)FindResource("LR_MsgCat000"),
-                CustomMessageBoxIcon.Question, CustomMessageBoxButton.OKCancel);
-            confirm.ShowDialog();
-            if(confirm.Result == CustomMessageBoxResult.Cancel)
-            {
-                return;
-            }
-
-            // Once the user agrees to leave, the unsaved-work flag is cleared so the next switch
-            // does not ask again.
-            canPageSwitch = true;
+            return;
         }
 
         ResetHeaderContents();
